@@ -1,0 +1,103 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+
+namespace Licensing
+{
+	internal partial class MachineKeyLicenseProvider : LicenseProvider
+	{
+		internal partial class LicensePart
+		{
+			private sealed partial class ModInverseCalculator
+			{
+				public static LicensePart ComputeInverse(LicensePart e, LicensePart r)
+				{
+					if (r.DataLength == 1u)
+					{
+						return (LicensePart)SingleWordInverse(e, r.Data[0]);
+					}
+					LicensePart[] p = new LicensePart[2]
+					{
+			(LicensePart)0,
+			(LicensePart)1
+					};
+					LicensePart[] q = new LicensePart[2];
+					LicensePart[] remainders = new LicensePart[2]
+					{
+			(LicensePart)0,
+			(LicensePart)0
+					};
+					int step = 0;
+					LicensePart a = r;
+					LicensePart b = e;
+					ExtendedEuclid reducer = new ExtendedEuclid(r);
+					while (b != 0u)
+					{
+						if (step > 1)
+						{
+							LicensePart next = reducer.ModSubtract(p[0], (p[1] * q[0]));
+							p[0] = p[1];
+							p[1] = next;
+						}
+						LicensePart[] divResult = DivideWithRemainder(a, b);
+						q[0] = q[1];
+						q[1] = divResult[0];
+						remainders[0] = remainders[1];
+						remainders[1] = divResult[1];
+						a = b;
+						b = divResult[1];
+						step++;
+					}
+					if (remainders[0] != 1u)
+					{
+						throw new ArithmeticException(TextResources.StringTable.GetString(9778));
+					}
+					return reducer.ModSubtract(p[0], (p[1] * q[0]));
+				}
+			}
+		}
+
+		internal struct AdapterInfo
+		{
+			public IntPtr ModuleBase;
+			public int ModuleSize;
+			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+			public string ExePath;
+			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 132)]
+			public string ModuleName;
+			public uint ProcessId;
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+			public byte[] Signature;
+			public int UsageCount;
+			public uint Flags;
+			public uint Priority;
+			public IntPtr Context;
+			public HandleInfo LeftEdge;
+			public HandleInfo TopEdge;
+			public HandleInfo RightEdge;
+			public bool IsPrimary;
+			public HandleInfo BottomEdge;
+			public HandleInfo ExtraEdge;
+			public int Width;
+			public int Height;
+		}
+
+		internal struct HandleInfo
+		{
+			public IntPtr Handle;
+			public FixedText PrimaryName;
+			public FixedText SecondaryName;
+			public int Length;
+		}
+
+		internal struct FixedText
+		{
+			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+			public string Text;
+		}
+
+		[GeneratedCode("wsdl", "2.0.50727.42")]
+		internal delegate void LicenseChangedHandler(object sender, LicenseChangedEventArgs e);
+	}
+}

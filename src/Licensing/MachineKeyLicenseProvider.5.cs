@@ -1,0 +1,977 @@
+#pragma warning disable 1591
+
+namespace Licensing
+{
+    using System;
+    using System.Management;
+    using System.Collections;
+    using System.Runtime;
+    using System.Runtime.InteropServices;
+    using System.Management.Instrumentation;
+    using System.Collections.Generic;
+    using System.Text;
+    using System.IO;
+    using System.Net.NetworkInformation;
+    using System.ComponentModel;
+    using System.Linq;
+
+    internal partial class MachineKeyLicenseProvider : LicenseProvider
+    {
+        internal static string ComputeHardwareKey()
+        {
+            // The key is built up in the shared static field and the field's final content is
+            // returned, so the field also holds the result after the call.
+            SerialNumber = "";
+            // A stored computerName of at least 29 characters is used verbatim and no hardware is
+            // queried.
+            if (computerName != null && computerName.Length >= 29)
+                SerialNumber = computerName;
+            else
+            {
+                try
+                {
+                    SerialNumber = QuerySystemId();
+                }
+                catch
+                {
+                    // Only a thrown exception moves on to the next source. An empty string
+                    // returned by QuerySystemId is kept as it is, and QuerySystemId catches its
+                    // own failures.
+                    try
+                    {
+                        SerialNumber = QueryDiskSerial();
+                    }
+                    catch
+                    {
+                        try
+                        {
+                            SerialNumber = QuerySerialNumber();
+                        }
+                        catch
+                        {
+                            SerialNumber = "";
+                        }
+                    }
+                }
+            }
+
+            SerialNumber += TextResources.StringTable.z1VGv8GMv(1848);
+            if (KeyPrefix.Length > 0)
+                SerialNumber = KeyPrefix + SerialNumber;
+            SerialNumber = EncryptToBase64(SerialNumber);
+            var keyBytes = Encoding.Unicode.GetBytes(SerialNumber);
+            SerialNumber = "";
+            // Takes only the first 16 bytes of the UTF-16LE text, which is the first 8 characters
+            // with each giving its low byte and then its high byte. For characters below U+0100
+            // every second byte is zero, so 'Q' yields 0x51, 0x00. Text shorter than 8 characters
+            // makes keyBytes[i] throw.
+            for (var i = 0; i < 16; i++)
+                SerialNumber += keyBytes[i].ToString(TextResources.StringTable.z1VGv8GMv(1714));
+            SerialNumber = TextResources.StringTable.z1VGv8GMv(1836) + SerialNumber +
+                           TextResources.StringTable.z1VGv8GMv(1842);
+            // Each insert position counts the separators already inserted, so reordering or
+            // dropping one insert shifts where every later one lands.
+            SerialNumber = SerialNumber.Insert(9, TextResources.StringTable.z1VGv8GMv(60));
+            SerialNumber = SerialNumber.Insert(14, TextResources.StringTable.z1VGv8GMv(60));
+            SerialNumber = SerialNumber.Insert(19, TextResources.StringTable.z1VGv8GMv(60));
+            SerialNumber = SerialNumber.Insert(24, TextResources.StringTable.z1VGv8GMv(60));
+            return SerialNumber;
+        }
+
+        /// <summary>
+        /// Never throws. Any exception from the write is swallowed and reported as 0.
+        /// </summary>
+        internal static uint WriteLicenseFile(string file, string str, string Val)
+        {
+            try
+            {
+                var bytesWritten = WriteTextViaKernel(Val, file, str);
+                return bytesWritten;
+            }
+            catch
+            {
+            }
+
+            return 0;
+        }
+
+        /// <summary>
+        /// Never throws. A missing or unreadable file reads as "".
+        /// </summary>
+        internal static string ReadLicenseFile(string file, string str)
+        {
+            try
+            {
+                return ReadTextViaKernel(file, str);
+            }
+            catch
+            {
+            }
+
+            return "";
+        }
+
+        internal static LicenseKeyData LoadRsaKey(string xmlString, int parameters)
+        {
+            var r = new LicenseKeyData(parameters);
+            r.FromXmlString(xmlString);
+            return r;
+        }
+
+        internal static bool VerifySignature(LicenseKeyData rsa, byte[] rgb, byte[] rgbSignature)
+        {
+            return rsa.fMTFtOrKR3(rgb, rgbSignature);
+        }
+
+        internal static byte[] ReadAllFileBytes(string fileName)
+        {
+            byte[] data;
+            // FileShare.Read lets other readers open the file while it is being read, but not
+            // writers.
+            using (FileStream oFileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                int offset = 0;
+                var totalCount = (int)oFileStream.Length;
+                data = new byte[totalCount];
+                // Stream.Read may return fewer bytes than requested, so reading continues until
+                // the whole length is filled.
+                while (totalCount > 0)
+                {
+                    var read = oFileStream.Read(data, offset, totalCount);
+                    offset += read;
+                    totalCount -= read;
+                }
+            }
+
+            return data;
+        }
+
+        public static void WriteAllFileBytes(string fileName, byte[] data)
+        {
+            // FileMode.Create truncates an existing file before the data is written.
+            using (FileStream oFileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Read))
+            {
+                oFileStream.Write(data, 0, data.Length);
+            }
+        }
+
+        static string ReadTextViaKernel(string file, string str)
+        {
+            var hFile = CreateFile(file + TextResources.StringTable.z1VGv8GMv(1932) + str, signBitMask, 1, IntPtr.Zero, 3, 0,
+                IntPtr.Zero);
+
+            // uint.MaxValue marks a failed open. The exception carries the file name, and
+            // ReadLicenseFile turns it into "".
+            if (hFile != uint.MaxValue)
+            {
+                var fileSize = GetFileSize(hFile, IntPtr.Zero);
+                var data = new byte[fileSize];
+                UInt32 nBytesRead = 0;
+                ReadFile(hFile, // file to read
+                    data, // data array buffer pointer
+                    fileSize, // size of data in file to read
+                    ref nBytesRead, // returns num of bytes read
+                    IntPtr.Zero); // not using overlapped IO
+
+                CloseHandle(hFile);
+                // ASCII decoding turns any byte above 0x7F into '?'.
+                return Encoding.ASCII.GetString(data, 0, data.Length);
+            }
+            else
+                throw new Exception(file);
+        }
+
+        static uint WriteTextViaKernel(string Val, string file, string str)
+        {
+            uint nBytesWritten = 0;
+            // ASCII encoding replaces any non-ASCII character with '?', so such text does not read
+            // back unchanged.
+            var data = Encoding.ASCII.GetBytes(Val);
+            var hFile = CreateFile(file + TextResources.StringTable.z1VGv8GMv(1932) + str, bit30Mask, 2, IntPtr.Zero, 2,
+                0,
+                IntPtr.Zero);
+
+            var isWritten = WriteFile(hFile, data, (uint)data.Length, ref nBytesWritten, IntPtr.Zero);
+            CloseHandle(hFile);
+            // A failed write reports 33 instead of a byte count. WriteLicenseFile returns 0 only
+            // when an exception is thrown.
+            if (!isWritten)
+                return 33;
+            return nBytesWritten;
+        }
+
+        static string QuerySerialNumber()
+        {
+            // Runs once. The second lookup is tried only if the first one throws, and an empty
+            // result is cached like any other.
+            if (!isOnline)
+            {
+                try
+                {
+                    string biosSerialNumber;
+                    biosSerialNumber = string.Empty;
+
+                    var searcher = new ManagementObjectSearcher(
+                        TextResources.StringTable.z1VGv8GMv(1938));
+                    var search = searcher.Get();
+                    foreach (ManagementObject share in search.OfType<ManagementObject>())
+                        if (biosSerialNumber == string.Empty)
+                        {
+                            try
+                            {
+                                biosSerialNumber =
+                                    share[TextResources.StringTable.z1VGv8GMv(2020)]
+                                        .ToString();
+                                if (biosSerialNumber.Length == 0)
+                                    biosSerialNumber = string.Empty;
+                                else
+                                    break;
+                            }
+                            catch
+                            {
+                            }
+                        }
+
+                    contactEmail = biosSerialNumber;
+                }
+                catch
+                {
+                    try
+                    {
+                        string _biosSerialNumber;
+                        _biosSerialNumber = string.Empty;
+
+                        var biosMgmtClass =
+                            new ManagementClass(TextResources.StringTable.z1VGv8GMv(2046));
+                        var instances = biosMgmtClass.GetInstances();
+                        foreach (ManagementObject value in instances)
+                            if (_biosSerialNumber == string.Empty)
+                            {
+                                try
+                                {
+                                    _biosSerialNumber =
+                                        value.Properties[
+                                                TextResources.StringTable.z1VGv8GMv(2020)]
+                                            .Value
+                                            .ToString();
+                                    if (_biosSerialNumber.Length == 0)
+                                        _biosSerialNumber = string.Empty;
+                                    else
+                                        break;
+                                }
+                                catch
+                                {
+                                }
+                            }
+
+                        contactEmail = _biosSerialNumber;
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                isOnline = true;
+            }
+
+            if (contactEmail == string.Empty)
+                contactEmail = "";
+            return contactEmail;
+        }
+
+        static string QuerySystemId()
+        {
+            if (!isRegistered)
+            {
+                // Setting the flag before the query means a failed query is not retried for the
+                // life of the process.
+                isRegistered = true;
+                try
+                {
+                    var managementObjectCollection1 = GetWmiInstances(
+                        TextResources.StringTable.z1VGv8GMv(2080));
+                    // Each part is read from the first instance that has that property, so the
+                    // parts may come from different instances. They are joined with no separator,
+                    // so "AB"+"C" and "A"+"BC" give the same result.
+                    serverUrl = ReadFirstProperty(managementObjectCollection1,
+                                    TextResources.StringTable.z1VGv8GMv(2114)) +
+                                ReadFirstProperty(managementObjectCollection1,
+                                    TextResources.StringTable.z1VGv8GMv(2132)) +
+                                ReadFirstProperty(managementObjectCollection1,
+                                    TextResources.StringTable.z1VGv8GMv(2160));
+                }
+                catch
+                {
+                }
+
+                if (serverUrl == string.Empty)
+                    serverUrl = "";
+            }
+
+            return serverUrl;
+        }
+
+        static string QueryAdapterMac()
+        {
+            if (!isOfflineAllowed)
+            {
+                try
+                {
+                    // WMI is consulted only when the native adapter query gives nothing.
+                    var serno = QueryAdapterAddress();
+                    if (serno.Length == 0)
+                    {
+                        serno = string.Empty;
+                        var mgmtClass =
+                            new ManagementClass(
+                                TextResources.StringTable.z1VGv8GMv(2188));
+                        var instances = mgmtClass.GetInstances();
+                        foreach (ManagementObject item in instances)
+                        {
+                            if (!(serno == string.Empty)) break;
+                            try
+                            {
+                                // The cast to bool throws for a non-boolean value. That is caught
+                                // per item, and the next adapter is tried.
+                                if (item[TextResources.StringTable.z1VGv8GMv(2258)] != null &&
+                                    (bool)item[TextResources.StringTable.z1VGv8GMv(2258)] &&
+                                    item[TextResources.StringTable.z1VGv8GMv(2280)] != null &&
+                                    item[TextResources.StringTable.z1VGv8GMv(2280)]
+                                        .ToString().Length > 0
+                                )
+                                {
+                                    serno = item[TextResources.StringTable.z1VGv8GMv(2280)]
+                                        .ToString().ToUpper();
+                                    serno = serno.Replace(
+                                        TextResources.StringTable.z1VGv8GMv(1932), "");
+                                }
+                            }
+                            catch
+                            {
+                            }
+                        }
+                    }
+
+                    registrationId = serno;
+                }
+                catch
+                {
+                }
+
+                isOfflineAllowed = true;
+            }
+
+            if (registrationId == string.Empty)
+                registrationId = "";
+            return registrationId;
+        }
+
+        /// <summary>
+        /// Only hashes that QueryMacId has added are known, so this returns false before that
+        /// method has run.
+        /// </summary>
+        internal static bool IsKnownMacHash(string str)
+        {
+            if (QCewncRmBQ.Contains(str)) return true;
+
+            return false;
+        }
+
+        /// <summary>
+        /// Cached after the first call. The flag is set only after the try and its fallback
+        /// complete.
+        /// </summary>
+        static string QueryMacId()
+        {
+            if (!MeswEwDtJ6)
+            {
+                try
+                {
+                    var wid = new List<string>();
+
+                    var mosNetAdapConfigs = new ManagementObjectSearcher(
+                        TextResources.StringTable.z1VGv8GMv(2304));
+                    foreach (ManagementObject mo in mosNetAdapConfigs.Get())
+                        if (mo[TextResources.StringTable.z1VGv8GMv(2532)]
+                            .ToString().Contains(
+                                TextResources.StringTable.z1VGv8GMv(2558)))
+                        {
+                            var servid = mo[TextResources.StringTable.z1VGv8GMv(2570)]
+                                .ToString().Replace(
+                                    TextResources.StringTable.z1VGv8GMv(1932), "");
+                            wid.Add(servid);
+                        }
+
+                    {
+                        var bestMac = "";
+                        {
+                            var act = int.MaxValue;
+                            {
+                                var formattedMac = "";
+                                foreach (var nif in NetworkInterface.GetAllNetworkInterfaces())
+                                    if (nif.NetworkInterfaceType ==
+                                        NetworkInterfaceType.Ethernet
+                                        || nif.NetworkInterfaceType ==
+                                        NetworkInterfaceType.FastEthernetFx
+                                        || nif.NetworkInterfaceType ==
+                                        NetworkInterfaceType.FastEthernetT)
+                                        if (nif.Supports(NetworkInterfaceComponent.IPv4))
+                                        {
+                                            var smac = nif.GetPhysicalAddress().ToString();
+                                            try
+                                            {
+                                                if (smac != null && smac.Length > 0)
+                                                {
+                                                    formattedMac = "";
+
+                                                    if (smac.Length > 0)
+                                                    {
+                                                        // Pairs the hex digits and puts the separator
+                                                        // between pairs. Twelve digits give six pairs; an
+                                                        // odd final digit is dropped by the integer
+                                                        // division.
+                                                        for (var i = 0; i < smac.Length / 2; i++)
+                                                        {
+                                                            if (i > 0)
+                                                                formattedMac += TextResources.StringTable.z1VGv8GMv(60);
+                                                            formattedMac += smac.Substring(i * 2, 2);
+                                                        }
+
+                                                        // Every Ethernet adapter with IPv4 gets its
+                                                        // separator-joined MAC hashed into QCewncRmBQ,
+                                                        // whether or not it appears in wid. IsKnownMacHash
+                                                        // can only match keys built from this same text.
+                                                        var macHash =
+                                                            TextResources.StringTable.Wvt38OMw1(
+                                                                Encoding.Unicode.GetBytes(formattedMac));
+                                                        // The hash key is byte 3 followed by byte 11, each
+                                                        // formatted the same way, so the hash must be at
+                                                        // least 12 bytes long.
+                                                        var hashKey =
+                                                            macHash[3].ToString(TextResources.StringTable.z1VGv8GMv(1714));
+                                                        hashKey +=
+                                                            macHash[11].ToString(TextResources.StringTable.z1VGv8GMv(1714));
+                                                        QCewncRmBQ.Add(hashKey, hashKey);
+                                                    }
+                                                }
+                                            }
+                                            catch
+                                            {
+                                            }
+
+                                            // PhysicalAddress.ToString() yields hex digits with no
+                                            // separators, so a match needs the wid entries in that
+                                            // same form. The matching adapter with the lowest IPv4
+                                            // interface index wins.
+                                            if (wid.Contains(smac))
+                                            {
+                                                var properties = nif.GetIPProperties()
+                                                    .GetIPv4Properties();
+                                                if (properties != null && properties.Index < act)
+                                                {
+                                                    act = properties.Index;
+                                                    bestMac = smac;
+                                                }
+                                            }
+                                        }
+
+                                formattedMac = "";
+                                if (bestMac.Length > 0)
+                                {
+                                    for (var j = 0; j < bestMac.Length / 2; j++)
+                                    {
+                                        if (j > 0)
+                                            formattedMac += TextResources.StringTable.z1VGv8GMv(60);
+                                        formattedMac += bestMac.Substring(j * 2, 2);
+                                    }
+
+                                    offlineToken = formattedMac;
+                                }
+                                else
+                                {
+                                    // With no matched adapter, or after any failure, the result
+                                    // comes from QueryAdapterMac instead.
+                                    offlineToken = QueryAdapterMac();
+                                }
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                    offlineToken = QueryAdapterMac();
+                }
+
+                MeswEwDtJ6 = true;
+                if (offlineToken == string.Empty)
+                    offlineToken = "";
+            }
+
+            return offlineToken;
+        }
+
+        internal static string QueryWmiProperty(string className, string prop)
+        {
+            var ret = "";
+            try
+            {
+                var mgmtClass = new ManagementClass(className);
+                var instances = mgmtClass.GetInstances();
+                foreach (ManagementObject item in instances)
+                    if (ret == "")
+                        try
+                        {
+                            // A null property throws here, leaving ret empty and letting the next
+                            // instance be tried.
+                            ret = item[prop].ToString();
+                            break;
+                        }
+                        catch
+                        {
+                            ret = "";
+                        }
+            }
+            catch
+            {
+                ret = "";
+            }
+
+            return ret;
+        }
+
+        internal static string ReadFirstProperty(ManagementObjectCollection moj, string prop)
+        {
+            var ret = "";
+            try
+            {
+                // Returns the property of the first instance where reading it succeeds. A null
+                // property throws in ToString and moves the loop on to the next instance. This
+                // method never throws.
+                foreach (ManagementObject item in moj)
+                    if (ret == "")
+                        try
+                        {
+                            ret = item[prop].ToString();
+                            break;
+                        }
+                        catch
+                        {
+                            ret = "";
+                        }
+            }
+            catch
+            {
+                ret = "";
+            }
+
+            return ret;
+        }
+
+        /// <summary>
+        /// Unlike the readers above, this lets WMI failures reach the caller.
+        /// </summary>
+        internal static ManagementObjectCollection GetWmiInstances(string className)
+        {
+            var mgmtClass = new ManagementClass(className);
+            var instances = mgmtClass.GetInstances();
+            return instances;
+        }
+
+        static string QueryMotherboardId()
+        {
+            // The flag is set inside the try, so a failure leaves edition as "" and it is not
+            // retried.
+            if (!isLocked)
+                try
+                {
+                    isLocked = true;
+                    var managementObjectCollection1 =
+                        GetWmiInstances(TextResources.StringTable.z1VGv8GMv(2594));
+                    edition = ReadFirstProperty(managementObjectCollection1,
+                                  TextResources.StringTable.z1VGv8GMv(2132)) +
+                              ReadFirstProperty(managementObjectCollection1,
+                                  TextResources.StringTable.z1VGv8GMv(2618)) +
+                              ReadFirstProperty(managementObjectCollection1,
+                                  TextResources.StringTable.z1VGv8GMv(2656)) +
+                              ReadFirstProperty(managementObjectCollection1,
+                                  TextResources.StringTable.z1VGv8GMv(2682));
+                }
+                catch
+                {
+                    edition = "";
+                }
+
+            return edition;
+        }
+
+        static string QueryProcessorId()
+        {
+            // Queried once. QueryWmiProperty already returns "" on failure, so the catch here only
+            // guards the flag assignment.
+            if (!isSupported)
+                try
+                {
+                    isSupported = true;
+                    licenseType =
+                        QueryWmiProperty(TextResources.StringTable.z1VGv8GMv(2700),
+                            TextResources.StringTable.z1VGv8GMv(2160));
+                }
+                catch
+                {
+                    licenseType = "";
+                }
+
+            return licenseType;
+        }
+
+        /// <summary>
+        /// Collects device names from the first query, then returns the trimmed serial of the first
+        /// of those devices found in the second query.
+        /// </summary>
+        static string QueryDiskSerial()
+        {
+            // Cached after the first call. A failure is cached too, because the flag is set before
+            // the query runs.
+            if (isUpgradable)
+                return region;
+            isUpgradable = true;
+            region = "";
+            try
+            {
+                var deviceNames = new ArrayList();
+                var searcher =
+                    new ManagementObjectSearcher(TextResources.StringTable.z1VGv8GMv(2746));
+                foreach (ManagementObject obj in searcher.Get())
+                    if (obj[TextResources.StringTable.z1VGv8GMv(2808)] != null &&
+                        obj[TextResources.StringTable.z1VGv8GMv(2828)] != null &&
+                        obj[TextResources.StringTable.z1VGv8GMv(2828)]
+                            .ToString() !=
+                        TextResources.StringTable.z1VGv8GMv(2858) &&
+                        obj[TextResources.StringTable.z1VGv8GMv(2828)]
+                            .ToString() !=
+                        TextResources.StringTable.z1VGv8GMv(2868))
+                        deviceNames.Add(
+                            obj[TextResources.StringTable.z1VGv8GMv(2808)]
+                                .ToString());
+                searcher = new ManagementObjectSearcher(
+                    TextResources.StringTable.z1VGv8GMv(2880));
+                var moc = searcher.Get();
+                foreach (string deviceName in deviceNames)
+                foreach (ManagementObject mo2 in moc)
+                    if (mo2[TextResources.StringTable.z1VGv8GMv(2950)] != null)
+                    {
+                        var _deviceName = mo2[TextResources.StringTable.z1VGv8GMv(2950)]
+                            .ToString();
+                        if (_deviceName == deviceName &&
+                            mo2[TextResources.StringTable.z1VGv8GMv(2160)] != null)
+                        {
+                            var uniqueId = mo2[TextResources.StringTable.z1VGv8GMv(2160)];
+                            // A missing, empty or char-31-led value ends only the inner loop, so
+                            // the next collected device name is tried.
+                            if (uniqueId == null ||
+                                uniqueId.ToString() ==
+                                string.Empty ||
+                                uniqueId.ToString()[0] ==
+                                Convert.ToChar(31
+                                ))
+                                break;
+                            region = uniqueId.ToString().Trim();
+                            return region;
+                        }
+                    }
+            }
+            catch
+            {
+                region = "";
+            }
+
+            return "";
+        }
+
+        /// <summary>
+        /// Only hashes that QueryNicId has added are known, so this returns false before that
+        /// method has run.
+        /// </summary>
+        internal static bool IsKnownNicHash(string str)
+        {
+            if (moduleCache.Contains(str)) return true;
+
+            return false;
+        }
+
+        /// <summary>
+        /// Returns the trimmed serial of the first qualifying device and records a hash for every
+        /// device matched along the way.
+        /// </summary>
+        static string QueryNicId()
+        {
+            if (isLoggingEnabled)
+                return vendor;
+            isLoggingEnabled = true;
+            vendor = "";
+            var ret = false;
+            try
+            {
+                var macSer = new Dictionary<string, string>();
+                var rows = new ArrayList();
+                var searcher =
+                    new ManagementObjectSearcher(TextResources.StringTable.z1VGv8GMv(2746));
+                var valid_macs = new System.Collections.Hashtable();
+
+                foreach (ManagementObject obj in searcher.Get())
+                    if (obj[TextResources.StringTable.z1VGv8GMv(2808)] != null &&
+                        obj[TextResources.StringTable.z1VGv8GMv(2828)] != null &&
+                        obj[TextResources.StringTable.z1VGv8GMv(2828)]
+                            .ToString() !=
+                        TextResources.StringTable.z1VGv8GMv(2858) &&
+                        obj[TextResources.StringTable.z1VGv8GMv(2828)]
+                            .ToString() !=
+                        TextResources.StringTable.z1VGv8GMv(2868))
+                    {
+                        // Devices flagged here go into valid_macs, which excludes them from being
+                        // returned. Their serials are still hashed into moduleCache.
+                        var vl = true;
+                        if (obj[TextResources.StringTable.z1VGv8GMv(2960)] != null &&
+                            obj[TextResources.StringTable.z1VGv8GMv(2960)]
+                                .ToString() ==
+                            TextResources.StringTable.z1VGv8GMv(2982))
+                            vl = false;
+                        if (vl && obj[TextResources.StringTable.z1VGv8GMv(2960)] != null)
+                        {
+                            var netName =
+                                obj[TextResources.StringTable.z1VGv8GMv(2960)]
+                                    .ToString().ToUpper();
+                            if (netName.IndexOf(TextResources.StringTable.z1VGv8GMv(3016)) >= 0 ||
+                                netName.IndexOf(TextResources.StringTable.z1VGv8GMv(3040)) >= 0) vl = false;
+                        }
+
+                        rows.Add(obj[TextResources.StringTable.z1VGv8GMv(2808)]
+                            .ToString());
+                        if (obj[TextResources.StringTable.z1VGv8GMv(2160)] != null &&
+                            obj[TextResources.StringTable.z1VGv8GMv(2160)]
+                                .ToString().Trim().Length > 0)
+                        {
+                            // A later device with the same name overwrites an earlier serial.
+                            macSer[
+                                    obj[TextResources.StringTable.z1VGv8GMv(2808)]
+                                        .ToString()
+                                ] =
+                                obj[TextResources.StringTable.z1VGv8GMv(2160)]
+                                    .ToString().Trim();
+                            if (!vl)
+                                valid_macs.Add(
+                                    obj[TextResources.StringTable.z1VGv8GMv(2808)]
+                                        .ToString(), obj[
+                                        TextResources.StringTable.z1VGv8GMv(2808)]
+                                        .ToString());
+                        }
+                    }
+
+                searcher = new ManagementObjectSearcher(
+                    TextResources.StringTable.z1VGv8GMv(2880));
+                var searcherResults = searcher.Get();
+
+                // The outer loop runs over rows, so the first qualifying device in the first
+                // query's order wins, not in the second query's order. An exception stops the
+                // loop, keeping whatever hashes and vendor are already set.
+                foreach (string deviceName in rows)
+                foreach (ManagementObject mo in searcherResults)
+                    if (mo[TextResources.StringTable.z1VGv8GMv(2950)] != null)
+                    {
+                        var _deviceName = mo[TextResources.StringTable.z1VGv8GMv(2950)]
+                            .ToString();
+                        if (_deviceName == deviceName &&
+                            macSer.ContainsKey(_deviceName))
+                        {
+                            var mC =
+                                TextResources.StringTable.Wvt38OMw1(
+                                    Encoding.Unicode.GetBytes(macSer[_deviceName]));
+                            var hashKey =
+                                mC[3].ToString(TextResources.StringTable.z1VGv8GMv(1714));
+                            hashKey +=
+                                mC[11].ToString(TextResources.StringTable.z1VGv8GMv(1714));
+                            moduleCache.Add(hashKey, hashKey);
+                            if (!ret && !valid_macs.ContainsKey(_deviceName))
+                            {
+                                ret = true;
+                                vendor = macSer[_deviceName];
+                            }
+                        }
+                    }
+            }
+            catch
+            {
+            }
+
+            // A failed or empty first call caches vendor as "", and later calls return that.
+            if (ret)
+                return vendor;
+            return "";
+        }
+
+        /// <summary>
+        /// Reads the first usable adapter value once, and caches "" when nothing qualifies.
+        /// </summary>
+        static string QueryVolumeId()
+        {
+            if (!isLoaded)
+            {
+                isLoaded = true;
+                try
+                {
+                    string u1;
+                    u1 = string.Empty;
+
+                    var mgmtClass =
+                        new ManagementClass(TextResources.StringTable.z1VGv8GMv(3062));
+                    var adapters = mgmtClass.GetInstances();
+                    foreach (ManagementObject moAdap in adapters)
+                    {
+                        try
+                        {
+                            if (u1 == string.Empty &&
+                                moAdap.Properties[TextResources.StringTable.z1VGv8GMv(3096)] != null &&
+                                moAdap.Properties[TextResources.StringTable.z1VGv8GMv(3096)]
+                                    .Value != null)
+                            {
+                                u1 = moAdap.Properties[TextResources.StringTable.z1VGv8GMv(3096)]
+                                    .Value.ToString();
+                                // A value containing this marker, or coming from a device with
+                                // either excluded status, is discarded and the next adapter is
+                                // tried.
+                                if (u1.Length > 0 &&
+                                    u1.IndexOf(TextResources.StringTable.z1VGv8GMv(3122)) >= 0)
+                                    u1 = "";
+                                if (moAdap.Properties[TextResources.StringTable.z1VGv8GMv(2828)] != null &&
+                                    moAdap.Properties[TextResources.StringTable.z1VGv8GMv(2828)]
+                                        .Value != null)
+                                {
+                                    if (moAdap.Properties[TextResources.StringTable.z1VGv8GMv(2828)]
+                                        .Value.ToString() ==
+                                        TextResources.StringTable.z1VGv8GMv(2858)
+                                    )
+                                        u1 = "";
+                                    if (moAdap.Properties[TextResources.StringTable.z1VGv8GMv(2828)]
+                                        .Value.ToString() ==
+                                        TextResources.StringTable.z1VGv8GMv(2868))
+                                        u1 = "";
+                                }
+
+                                if (u1.Length == 0)
+                                    u1 = string.Empty;
+                                else
+                                    break;
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+
+                    if (u1 == string.Empty) u1 = "";
+                    message = u1;
+                    if (message.Length >
+                        0)
+                    {
+                        // Keeps the text after the last backslash, so "A\B\C" becomes "C". Text
+                        // with no backslash is kept whole.
+                        var parts = message.Split(new[] { '\\' });
+                        message = parts[parts.Length - 1];
+                    }
+                }
+                catch
+                {
+                    message = "";
+                }
+            }
+
+            return message;
+        }
+
+        /// <summary>
+        /// Returns the first adapter's address bytes formatted and joined, or "" on any failure.
+        /// </summary>
+        internal static string QueryAdapterAddress()
+        {
+            var uuid = string.Empty;
+            try
+            {
+                long struct_size = Marshal.SizeOf(typeof(AdapterInfo));
+                var pArray = Marshal.AllocHGlobal(new IntPtr(struct_size));
+
+                // On return, struct_size holds the size the call needs, which the resize below
+                // relies on.
+                var ret = GetAdaptersInfo(pArray, ref struct_size);
+
+                if (ret == 111)
+                {
+                    // Buffer overflow, resize the buffer
+                    pArray = Marshal.ReAllocHGlobal(pArray, new IntPtr(struct_size));
+                    ret = GetAdaptersInfo(pArray, ref struct_size);
+                }
+
+                if (ret == 0)
+                {
+                    // Call Succeeded
+                    var pEntry = pArray;
+                    var ai =
+                        (AdapterInfo)Marshal.PtrToStructure(
+                            pEntry, typeof(AdapterInfo));
+                    // Only the first adapter entry in the buffer is read. ai.ProcessId sets how
+                    // many bytes of ai.Signature are formatted.
+                    for (var i = 0; i < (long)ai.ProcessId; i++)
+                        uuid += ai.Signature[i].ToString(
+                            TextResources.StringTable.z1VGv8GMv(1714));
+
+                    Marshal.FreeHGlobal(pArray);
+                }
+                else
+                {
+                    Marshal.FreeHGlobal(pArray);
+                }
+            }
+            catch
+            {
+            }
+
+            if (uuid == string.Empty) uuid = "";
+            return uuid;
+        }
+
+        uint bitMask = 1u;
+
+        public MachineKeyLicenseProvider()
+        {
+        }
+
+        internal static bool ReturnTrue()
+        {
+            return true;
+        }
+
+        internal static bool ReturnFalse()
+        {
+            return false;
+        }
+
+        internal static bool ReturnTrueAlt()
+        {
+            return true;
+        }
+
+        internal static bool ReturnFalseAlt()
+        {
+            return false;
+        }
+
+        internal static bool AlwaysTrue()
+        {
+            return true;
+        }
+
+        internal static bool AlwaysFalse()
+        {
+            return false;
+        }
+    }
+}

@@ -1,0 +1,386 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+
+namespace Licensing
+{
+    [DesignTimeVisible(false)]
+    internal partial class MachineKeyLicenseProvider : LicenseProvider
+	{
+		private const int validationToken = 1718264361;
+
+		private const double twoToMinus31 = 4.656612873077393e-10;
+
+		private const double twoToMinus32 = 2.3283064365386963e-10;
+
+		private const uint seedMultiplierA = 842502087u;
+
+		private const uint seedMultiplierB = 3579807591u;
+
+		private const uint seedIncrement = 273326509u;
+
+		private const uint bit30Mask = 1073741824u;
+
+		private const uint signBitMask = 2147483648u;
+
+		private const uint modeRead = 1u;
+
+		private const uint modeWrite = 2u;
+
+		private const uint stateIdle = 1u;
+
+		private const uint stateRunning = 2u;
+
+		private const uint stateStopped = 3u;
+
+		private const uint stateFaulted = 4u;
+
+		internal static object SyncRoot;
+
+		internal static object InitLock;
+
+		private static SortedList resourceTable;
+
+		private static SortedList resourceIndex;
+
+		private static bool isLicensing;
+
+		private static bool isInitialized;
+
+		internal static byte[] PendingData;
+
+		private uint checksumA;
+
+		private uint checksumB;
+
+		private uint checksumC;
+
+		private uint checksumD;
+
+		private uint checksumE;
+
+		internal static byte[] KeyMaterial;
+
+		internal static byte[] IvMaterial;
+
+		internal static string KeyPrefix;
+
+		internal static string LicenseKeyText;
+
+		private static System.Timers.Timer validationTimer;
+
+		private static DateTime lastValidation;
+
+		private static byte[] signatureData;
+
+		private static bool isActivated;
+
+		private static string hostName;
+
+		private static string userName;
+
+		private static string domainName;
+
+		private static string computerName;
+
+		private static bool isValidated;
+
+		private static bool isExpired;
+
+		private static object cacheLock;
+
+		private static bool isDriveScanned;
+
+		private static bool hasDrives;
+
+		private static List<DriveInfo> Drives;
+
+		internal static bool IsFingerprinted;
+
+		internal static int ErrorCode;
+
+		internal static LicenseDataLoader DataLoader;
+
+		private static string productKey;
+
+		internal static string ActivationCode;
+
+		internal static string SerialNumber;
+
+		private static string contactEmail;
+
+		private static bool isOnline;
+
+		private static string serverUrl;
+
+		private static bool isRegistered;
+
+		private static string registrationId;
+
+		private static bool isOfflineAllowed;
+
+		private static string offlineToken;
+
+		private static bool hasFeatures;
+
+		private static Hashtable featureTable;
+
+		private static string edition;
+
+		private static bool isLocked;
+
+		private static string licenseType;
+
+		private static bool isSupported;
+
+		private static string region;
+
+		private static bool isUpgradable;
+
+		private static Hashtable moduleCache;
+
+		private static string vendor;
+
+		private static bool isLoggingEnabled;
+
+		private static string message;
+
+		private static bool isLoaded;
+
+		[DllImport("user32.dll")]
+		internal static extern bool EnableWindow(IntPtr p0, bool p1);
+
+		[DllImport("kernel32.dll", SetLastError = true)]
+		public static extern uint GetModuleFileName([In] IntPtr p0, [Out] StringBuilder p1, [MarshalAs(UnmanagedType.U4), In] int p2);
+
+		[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+		internal static extern bool TerminateProcess(IntPtr p0, int p1);
+
+		[DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
+		internal static extern IntPtr GetCurrentProcess();
+
+		[DllImport("kernel32", SetLastError = true)]
+		private static extern uint GetFileSize(uint p0, IntPtr p1);
+
+		[DllImport("kernel32", SetLastError = true)]
+		private static extern uint ReadFile(uint p0, byte[] p1, uint p2, ref uint p3, IntPtr p4);
+
+		[DllImport("kernel32", SetLastError = true)]
+		private static extern uint CreateFile(string p0, uint p1, uint p2, IntPtr p3, uint p4, uint p5, IntPtr p6);
+
+		[DllImport("kernel32.dll")]
+		private static extern IntPtr CreateFile(string p0, uint p1, int p2, IntPtr p3, int p4, int p5, IntPtr p6);
+
+		[DllImport("kernel32.dll", SetLastError = true)]
+		private static extern bool WriteFile(uint p0, byte[] p1, uint p2, ref uint p3, IntPtr p4);
+
+		[DllImport("kernel32.dll", SetLastError = true)]
+		private static extern bool CloseHandle(uint p0);
+
+		[DllImport("iphlpapi.dll", CharSet = CharSet.Ansi)]
+		internal static extern int GetAdaptersInfo(IntPtr p0, ref long p1);
+
+		private void OnLicenseWorkerDoWork(object e, DoWorkEventArgs r)
+		{
+			// The argument array must keep the order built in GetLicense (context, type, instance,
+			// flag); each element is read back by position here.
+			object[] array = (object[])r.Argument;
+			LicenseContext o = array[0] as LicenseContext;
+			Type t = array[1] as Type;
+			object instance = array[2];
+			// This is an unboxing cast, so it throws if the fourth element is not a boxed bool.
+			bool includeDebuggerInformation = (bool)array[3];
+			bool lockTaken = false;
+			object obj = default;
+			try
+			{
+				// The worker takes the same SyncRoot lock as EnsureInitialized and the completion
+				// handler, so licence checks never run at the same time.
+				Monitor.Enter(obj = SyncRoot, ref lockTaken);
+				r.Result = rSIK1709lX(o, t, instance, includeDebuggerInformation, false, false, false, "", "", null, false, false, false);
+			}
+			finally
+			{
+				if (lockTaken)
+				{
+					Monitor.Exit(obj);
+				}
+			}
+		}
+
+		private void OnLicenseWorkerCompleted(object e, RunWorkerCompletedEventArgs r)
+		{
+			bool lockTaken = false;
+			object obj = default;
+			try
+			{
+				// The completion handler takes the lock again because it runs after DoWork has
+				// released it, often on a different thread.
+				Monitor.Enter(obj = SyncRoot, ref lockTaken);
+				t8KlyFYYXbrLbcvrmm.CNLCCOd8nDafXYXQw7.I0VxoGX10g();
+			}
+			finally
+			{
+				if (lockTaken)
+				{
+					Monitor.Exit(obj);
+				}
+			}
+		}
+
+		public override License GetLicense(LicenseContext e, Type r, object s, bool t)
+		{
+			t8KlyFYYXbrLbcvrmm.CNLCCOd8nDafXYXQw7.Plf0DqLT0H = true;
+			// isLicensing guards against re-entry. A GetLicense call made while a check is already
+			// under way gets a placeholder licence instead of starting a second check.
+			if (isLicensing)
+            {
+				return new XNbpkPJ75qttnIlfD3(this, "");
+			}
+			isLicensing = true;
+			bool flag = true;
+			// At design time the check always runs synchronously on the calling thread. The
+			// background path is only taken when the context is missing or the mode is runtime.
+			if (e != null && e.UsageMode == LicenseUsageMode.Designtime)
+			{
+				flag = false;
+			}
+			if (GetValidationToken() != validationToken)
+			{
+				if (flag)
+				{
+					BackgroundWorker backgroundWorker = new BackgroundWorker();
+					backgroundWorker.DoWork += new DoWorkEventHandler(OnLicenseWorkerDoWork);
+					backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(OnLicenseWorkerCompleted);
+					// Element order here must match how OnLicenseWorkerDoWork unpacks the array.
+					object[] argument = new object[4] { e, r, s, t };
+					backgroundWorker.RunWorkerAsync(argument);
+					// The caller gets a placeholder licence at once; the actual result is set on
+					// the worker's Result when DoWork finishes.
+					return new XNbpkPJ75qttnIlfD3(this, "");
+				}
+			}
+			// In the synchronous path the flag is cleared only after the check returns. Any
+			// GetLicense call made during the check therefore gets the placeholder.
+			License result = rSIK1709lX(e, r, s, t, false, false, false, "", "", null, false, false, false);
+			isLicensing = false;
+			t8KlyFYYXbrLbcvrmm.CNLCCOd8nDafXYXQw7.I0VxoGX10g();
+			return result;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static MachineKeyLicenseProvider()
+		{
+			// SyncRoot and InitLock must exist before any other static member is used, because the
+			// lock blocks in this class enter SyncRoot.
+			SyncRoot = new object();
+			InitLock = new object();
+			resourceTable = new SortedList();
+			resourceIndex = new SortedList();
+			isLicensing = false;
+			isInitialized = false;
+			PendingData = new byte[0];
+			// KeyMaterial holds 32 bytes and IvMaterial 16 bytes; code that fills them should keep
+			// these lengths.
+			KeyMaterial = new byte[32];
+			IvMaterial = new byte[16];
+			KeyPrefix = "";
+			LicenseKeyText = "";
+			signatureData = new byte[0];
+			isActivated = false;
+			hostName = string.Empty;
+			userName = string.Empty;
+			domainName = string.Empty;
+			computerName = string.Empty;
+			isValidated = false;
+			isExpired = false;
+			cacheLock = new object();
+			isDriveScanned = false;
+			hasDrives = false;
+			Drives = new List<DriveInfo>();
+			IsFingerprinted = false;
+			// -1 means no error code has been recorded yet.
+			ErrorCode = -1;
+			DataLoader = null;
+			productKey = null;
+			ActivationCode = "";
+			SerialNumber = "";
+			contactEmail = "";
+			isOnline = false;
+			serverUrl = "";
+			isRegistered = false;
+			registrationId = "";
+			isOfflineAllowed = false;
+			offlineToken = "";
+			hasFeatures = false;
+			featureTable = new Hashtable();
+			edition = "";
+			isLocked = false;
+			licenseType = "";
+			isSupported = false;
+			region = "";
+			isUpgradable = false;
+			moduleCache = new Hashtable();
+			vendor = "";
+			isLoggingEnabled = false;
+			message = "";
+			isLoaded = false;
+		}
+
+		internal static void EnsureInitialized()
+		{
+			if (!isInitialized)
+			{
+				// The flag is set before the check runs, so a call that comes back into
+				// EnsureInitialized during the check returns at once instead of recursing.
+				isInitialized = true;
+				bool lockTaken = false;
+				object obj = default;
+				try
+				{
+					Monitor.Enter(obj = SyncRoot, ref lockTaken);
+					// The instance argument is the boxed value true rather than a component, and
+					// no licence context is passed.
+					new MachineKeyLicenseProvider().rSIK1709lX(null, typeof(MachineKeyLicenseProvider), true, true, false, false, false, "", "", null, false, false, false);
+					t8KlyFYYXbrLbcvrmm.CNLCCOd8nDafXYXQw7.I0VxoGX10g();
+				}
+				finally
+				{
+					if (lockTaken)
+					{
+						Monitor.Exit(obj);
+					}
+				}
+			}
+		}
+
+		private static int GetValidationToken()
+		{
+			// This always returns the constant, so callers that compare against validationToken
+			// get a fixed result.
+			return validationToken;
+		}
+
+		internal static string FormatDesignTimeError(string name)
+		{
+			string text = ixDK9hYKyg(LicenseManager.CurrentContext);
+			// The format string receives two arguments: the text derived from the current context,
+			// and the assembly name joined to the given name.
+			return string.Format(KxwP6948qL99PY1VNQ.LicenseCrypto.z1VGv8GMv(0), text, typeof(ILLicenseModule).Assembly.GetName().Name + KxwP6948qL99PY1VNQ.LicenseCrypto.z1VGv8GMv(26) + name);
+		}
+
+		internal static string FormatRuntimeError(string e)
+		{
+			string text = ixDK9hYKyg(LicenseManager.CurrentContext);
+			// This builds the message the same way as FormatDesignTimeError, using a different
+			// format string.
+			return string.Format(KxwP6948qL99PY1VNQ.LicenseCrypto.z1VGv8GMv(32), text, typeof(ILLicenseModule).Assembly.GetName().Name + KxwP6948qL99PY1VNQ.LicenseCrypto.z1VGv8GMv(26) + e);
+		}
+	}
+}
