@@ -5,7 +5,7 @@ namespace LicenseHelpers
 	internal class HardwareIdGenerator
 	{
 		/// <summary>
-		/// Builds a hardware id under InitLock after CheckLicense. The flags reach BuildHardwareId
+		/// Builds a hardware id under InitLock after CheckLicense. The flags reach BuildMachineFingerprint
 		/// reordered: second is passed fourth, third second, fourth third.
 		/// </summary>
 		public static string BuildLicenseString(bool first, bool second, bool third, bool fourth, bool fifth, bool sixth)
@@ -17,7 +17,7 @@ namespace LicenseHelpers
 			{
 				Monitor.Enter(value = Licensing.MachineKeyLicenseProvider.InitLock, ref lockTaken);
 				Licensing.MachineKeyLicenseProvider.CheckLicense(false);
-				result = Licensing.MachineKeyLicenseProvider.BuildHardwareId(first, third, fourth, second, fifth, sixth);
+				result = Licensing.MachineKeyLicenseProvider.BuildMachineFingerprint(first, third, fourth, second, fifth, sixth, true);
 				return result;
 			}
 			finally
@@ -45,7 +45,7 @@ namespace LicenseHelpers
 			bool parsed4 = false;
 			bool parsed5 = false;
 			bool parsed6 = false;
-			Licensing.MachineKeyLicenseProvider.ParseHardwareId(0, loader, ref parsed1, ref parsed2, ref parsed3, ref parsed4, ref parsed5, ref parsed6);
+			Licensing.MachineKeyLicenseProvider.ValidateMachineKey(0, loader, ref parsed1, ref parsed2, ref parsed3, ref parsed4, ref parsed5, ref parsed6);
 			// Undoes the reordering: slot two holds third, slot three fourth, slot four second,
 			// matching the order used in BuildLicenseString.
 			first = parsed1;

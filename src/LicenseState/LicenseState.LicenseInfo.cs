@@ -203,8 +203,8 @@ namespace LicenseState
 			hardwareId = Licensing.MachineKeyLicenseProvider.ConfigKeys.SignatureKeyName;
 			attributes = new SortedList();
 			// LicenseServer and the activation key start from the same string-table entry.
-			licenseServer = Localization.LicenseCrypto.GetString(9804);
-			activationKey = Localization.LicenseCrypto.GetString(9804);
+			licenseServer = TextResources.StringTable.GetString(9804);
+			activationKey = TextResources.StringTable.GetString(9804);
 		}
 
 		/// <summary>
@@ -216,13 +216,13 @@ namespace LicenseState
 			expirationDate = DateTime.Now;
 			hardwareId = Licensing.MachineKeyLicenseProvider.ConfigKeys.SignatureKeyName;
 			attributes = new SortedList();
-			licenseServer = Localization.LicenseCrypto.GetString(9804);
-			activationKey = Localization.LicenseCrypto.GetString(9804);
+			licenseServer = TextResources.StringTable.GetString(9804);
+			activationKey = TextResources.StringTable.GetString(9804);
 			Licensing.MachineKeyLicenseProvider.LicenseDataLoader loader = null;
 			Licensing.MachineKeyLicenseProvider.LicenseSerializer serializer = new Licensing.MachineKeyLicenseProvider().LoadLicense(LicenseManager.CurrentContext, typeof(LicenseRecords.LicenseRecord), null, true, true, false, false, "", "", licenseBytes, true, false, false) as Licensing.MachineKeyLicenseProvider.LicenseSerializer;
 			if (serializer != null)
 			{
-				loader = serializer.LicenseObject as Licensing.MachineKeyLicenseProvider.LicenseDataLoader;
+				loader = serializer.state as Licensing.MachineKeyLicenseProvider.LicenseDataLoader;
 			}
 			if (loader != null)
 			{
@@ -273,7 +273,7 @@ namespace LicenseState
 			}
 			else
 			{
-				throw new ArgumentException(Localization.LicenseCrypto.GetString(9822), Localization.LicenseCrypto.GetString(9856));
+				throw new ArgumentException(TextResources.StringTable.GetString(9822), TextResources.StringTable.GetString(9856));
 			}
 		}
 
@@ -487,7 +487,7 @@ namespace LicenseState
 					}
 					// Reverses the substitution SaveState applies, so a saved name reads back as
 					// it was given.
-					string customerName = count.CustomerName.Replace(Localization.LicenseCrypto.GetString(9188), Localization.LicenseCrypto.GetString(4200));
+					string customerName = count.CustomerName.Replace(TextResources.StringTable.GetString(9188), TextResources.StringTable.GetString(4200));
 					return customerName;
 				}
 				finally
@@ -529,7 +529,7 @@ namespace LicenseState
 						count = new Licensing.MachineKeyLicenseProvider.LicenseData();
 					}
 					// Inverse of the replacement done in LoadState.
-					count.CustomerName = customerName.Replace(Localization.LicenseCrypto.GetString(4200), Localization.LicenseCrypto.GetString(9188));
+					count.CustomerName = customerName.Replace(TextResources.StringTable.GetString(4200), TextResources.StringTable.GetString(9188));
 					Licensing.MachineKeyLicenseProvider.SaveAllLocations(ref count, GetType(), true, null);
 				}
 				finally

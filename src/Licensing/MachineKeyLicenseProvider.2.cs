@@ -8,7 +8,7 @@ namespace Licensing
     {
         internal static string BuildTempFilePath(string fileName)
         {
-            return System.String.Format(Localization.LicenseCrypto.GetString(0), System.IO.Path.GetTempPath(), typeof(ILLicenseModule).Assembly.GetName().Name + Localization.LicenseCrypto.GetString(26) + fileName);
+            return System.String.Format(TextResources.StringTable.GetString(0), System.IO.Path.GetTempPath(), typeof(ILLicenseModule).Assembly.GetName().Name + TextResources.StringTable.GetString(26) + fileName);
         }
 
         internal static string ComputeHexHash(string text)
@@ -21,9 +21,9 @@ namespace Licensing
             // Encoding.Default is the system ANSI code page, so non-ASCII text can hash
             // differently on machines with different code pages.
             byte[] textBytes = System.Text.Encoding.Default.GetBytes(text);
-            byte[] hash = Localization.LicenseCrypto.ComputeHash(textBytes);
+            byte[] hash = TextResources.StringTable.ComputeHash(textBytes);
             // The separators BitConverter places between hex pairs are removed.
-            return System.BitConverter.ToString(hash).Replace(Localization.LicenseCrypto.GetString(60), "");
+            return System.BitConverter.ToString(hash).Replace(TextResources.StringTable.GetString(60), "");
         }
 
         internal static string GetLicenseDirectory(System.ComponentModel.LicenseContext context)
@@ -46,9 +46,9 @@ namespace Licensing
             directory = typeof(ILLicenseModule).Assembly.CodeBase;
             // When CodeBase starts with the stored prefix, the prefix is stripped to leave a file
             // path. Otherwise the module's own path is used.
-            if (directory.StartsWith(Localization.LicenseCrypto.GetString(66)))
+            if (directory.StartsWith(TextResources.StringTable.GetString(66)))
             {
-                directory = directory.Replace(Localization.LicenseCrypto.GetString(66), "");
+                directory = directory.Replace(TextResources.StringTable.GetString(66), "");
             }
             else
             {
@@ -111,7 +111,7 @@ namespace Licensing
         {
             if (minValue > maxValue)
             {
-                throw new System.Exception(Localization.LicenseCrypto.GetString(164));
+                throw new System.Exception(TextResources.StringTable.GetString(164));
             }
             uint shifted = checksumA ^ (checksumA << 11);
             checksumA = checksumB;
@@ -319,7 +319,7 @@ namespace Licensing
                 random.GetBytes(nonce);
                 ulong nonceValue = System.BitConverter.ToUInt64(nonce, 0);
                 byte[] fingerprint = System.Text.Encoding.Unicode.GetBytes(BuildMachineFingerprint(true, true, true, true, true, true, true));
-                string adapterInfo = GetNetworkAdapterInfo();
+                string adapterInfo = QueryAdapterAddress();
                 if (adapterInfo != null && adapterInfo.Length > 0)
                 {
                     if (adapterInfo != "xXToAXnNNn")
@@ -404,7 +404,7 @@ namespace Licensing
                     return false;
                 }
                 byte[] decrypted = new byte[0];
-                System.Security.Cryptography.SymmetricAlgorithm cipher = Localization.LicenseCrypto.CreateCipher();
+                System.Security.Cryptography.SymmetricAlgorithm cipher = TextResources.StringTable.CreateAlgorithm();
                 cipher.Mode = System.Security.Cryptography.CipherMode.CBC;
                 System.Security.Cryptography.ICryptoTransform decryptor = cipher.CreateDecryptor(key, iv);
 
@@ -522,7 +522,7 @@ namespace Licensing
                 random.GetBytes(nonce);
                 ulong nonceValue = System.BitConverter.ToUInt64(nonce, 0);
                 byte[] fingerprint = System.Text.Encoding.Unicode.GetBytes(BuildMachineFingerprint(true, true, true, true, true, true, true));
-                string adapterInfo = GetNetworkAdapterInfo();
+                string adapterInfo = QueryAdapterAddress();
                 if (adapterInfo != null && adapterInfo.Length > 0)
                 {
                     if (adapterInfo != "xXToAXnNNn")

@@ -80,7 +80,7 @@ namespace Licensing {
                 // RetryDelaySeconds 1, maxMismatches 2 and 2 mismatches, the alternate fingerprint
                 // is still tried, and 1 mismatch there also passes.
                 if(loader.RetryDelaySeconds-mismatches<0){
-                    fingerprint=BuildAlternateFingerprint(loader.RequireInternet,loader.LockToMachine,loader.ValidateOnStart,loader.AllowTrial,loader.AllowTransfer,loader.NotifyByEmail,true);
+                    fingerprint=BuildHostFingerprint(loader.RequireInternet,loader.LockToMachine,loader.ValidateOnStart,loader.AllowTrial,loader.AllowTransfer,loader.NotifyByEmail,true);
                     // If this fingerprint is not 29 characters, the count from the previous pass
                     // is kept. The ref match flags always describe the first fingerprint only.
                     if(fingerprint.Length==29){
@@ -105,7 +105,7 @@ namespace Licensing {
                         }
                     }
                     if(loader.RetryDelaySeconds-mismatches<0){
-                        fingerprint=BuildLegacyFingerprint(loader.RequireInternet,loader.LockToMachine,loader.ValidateOnStart,loader.AllowTrial,loader.AllowTransfer,loader.NotifyByEmail,true);
+                        fingerprint=BuildUserFingerprint(loader.RequireInternet,loader.LockToMachine,loader.ValidateOnStart,loader.AllowTrial,loader.AllowTransfer,loader.NotifyByEmail,true);
                         if(fingerprint.Length==29){
                             mismatches=0;
                             if(loader.AllowTransfer&&loader.SignatureKeyLabel.Substring(0,4)!=fingerprint.Substring(0,4)){
@@ -131,7 +131,7 @@ namespace Licensing {
                             // As a last resort, the whole label must equal the fallback key
                             // exactly, and that key must differ from string 230. If it does not
                             // match, the count from the previous pass stands.
-                            fingerprint=GetFallbackMachineKey();
+                            fingerprint=ComputeHardwareKey();
                             if(loader.SignatureKeyLabel==fingerprint&&fingerprint!=TextResources.StringTable.GetString(230)){
                                 mismatches=0;
                             }

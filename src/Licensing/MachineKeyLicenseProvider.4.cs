@@ -7,11 +7,38 @@ using System.Security;
 using System.ComponentModel;
 using System.IO;
 using Licensing;
+using LicenseCrypto = TextResources.StringTable;
 namespace Licensing
 {
     internal partial class MachineKeyLicenseProvider : LicenseProvider
     {
         internal static string BuildMachineFingerprint(bool includeComponent1, bool includeComponent2, bool includeComponent3, bool includeComponent4, bool includeComponent5, bool includeComponent6, bool useStoredKey)
+        {
+            return BuildFingerprint(QueryProcessorId, QueryMacId, QueryMotherboardId, QueryNicId, QuerySerialNumber, QueryVolumeId, includeComponent1, includeComponent2, includeComponent3, includeComponent4, includeComponent5, includeComponent6, useStoredKey);
+        }
+
+        /// <summary>
+        /// The machine's other readings of the same hardware: the adapter MAC, the system id and
+        /// the disk serial in place of the primary MAC, board and disk readers.
+        /// </summary>
+        internal static string BuildHostFingerprint(bool includeComponent1, bool includeComponent2, bool includeComponent3, bool includeComponent4, bool includeComponent5, bool includeComponent6, bool useStoredKey)
+        {
+            return BuildFingerprint(QueryProcessorId, QueryAdapterMac, QuerySystemId, QueryDiskSerial, QuerySerialNumber, QueryVolumeId, includeComponent1, includeComponent2, includeComponent3, includeComponent4, includeComponent5, includeComponent6, useStoredKey);
+        }
+
+        /// <summary>
+        /// As BuildHostFingerprint, with the native adapter address as the MAC reading.
+        /// </summary>
+        internal static string BuildUserFingerprint(bool includeComponent1, bool includeComponent2, bool includeComponent3, bool includeComponent4, bool includeComponent5, bool includeComponent6, bool useStoredKey)
+        {
+            return BuildFingerprint(QueryProcessorId, QueryAdapterAddress, QuerySystemId, QueryDiskSerial, QuerySerialNumber, QueryVolumeId, includeComponent1, includeComponent2, includeComponent3, includeComponent4, includeComponent5, includeComponent6, useStoredKey);
+        }
+
+        /// <summary>
+        /// The six-group form that the machine, host and user fingerprints share; each passes the
+        /// readers of its components.
+        /// </summary>
+        private static string BuildFingerprint(Func<string> readComponent1, Func<string> readComponent2, Func<string> readComponent3, Func<string> readComponent4, Func<string> readComponent5, Func<string> readComponent6, bool includeComponent1, bool includeComponent2, bool includeComponent3, bool includeComponent4, bool includeComponent5, bool includeComponent6, bool useStoredKey)
         {
             string fingerprint;
 
@@ -33,7 +60,7 @@ namespace Licensing
                 // by a separator, and the last group has none.
                 if (includeComponent5)
                 {
-                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(GetComponentId5()));
+                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(readComponent5()));
                     result = hash[3].ToString(LicenseCrypto.GetString(1714));
                     result = result + hash[11].ToString(LicenseCrypto.GetString(1714)) + LicenseCrypto.GetString(60);
                 }
@@ -46,7 +73,7 @@ namespace Licensing
 
                 if (includeComponent1)
                 {
-                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(GetComponentId1()));
+                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(readComponent1()));
                     result += hash[3].ToString(LicenseCrypto.GetString(1714)) + hash[11].ToString(LicenseCrypto.GetString(1714)) + LicenseCrypto.GetString(60);
                 }
                 else
@@ -61,7 +88,7 @@ namespace Licensing
 
                 if (includeComponent2)
                 {
-                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(GetComponentId2()));
+                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(readComponent2()));
                     result += hash[3].ToString(LicenseCrypto.GetString(1714)) + hash[11].ToString(LicenseCrypto.GetString(1714)) + LicenseCrypto.GetString(60);
                 }
                 else
@@ -74,7 +101,7 @@ namespace Licensing
 
                 if (includeComponent3)
                 {
-                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(GetComponentId3()));
+                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(readComponent3()));
                     result += hash[3].ToString(LicenseCrypto.GetString(1714)) + hash[11].ToString(LicenseCrypto.GetString(1714)) + LicenseCrypto.GetString(60);
                 }
                 else
@@ -85,7 +112,7 @@ namespace Licensing
 
                 if (includeComponent4)
                 {
-                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(GetComponentId4()));
+                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(readComponent4()));
                     result += hash[3].ToString(LicenseCrypto.GetString(1714)) + hash[11].ToString(LicenseCrypto.GetString(1714)) + LicenseCrypto.GetString(60);
                 }
                 else
@@ -96,7 +123,7 @@ namespace Licensing
 
                 if (includeComponent6)
                 {
-                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(GetComponentId6()));
+                    hash = LicenseCrypto.ComputeHash(Encoding.Unicode.GetBytes(readComponent6()));
                     result += hash[3].ToString(LicenseCrypto.GetString(1714)) + hash[11].ToString(LicenseCrypto.GetString(1714));
                 }
                 else

@@ -55,7 +55,7 @@ namespace Licensing
                 }
             }
 
-            SerialNumber += TextResources.StringTable.z1VGv8GMv(1848);
+            SerialNumber += TextResources.StringTable.GetString(1848);
             if (KeyPrefix.Length > 0)
                 SerialNumber = KeyPrefix + SerialNumber;
             SerialNumber = EncryptToBase64(SerialNumber);
@@ -66,15 +66,15 @@ namespace Licensing
             // every second byte is zero, so 'Q' yields 0x51, 0x00. Text shorter than 8 characters
             // makes keyBytes[i] throw.
             for (var i = 0; i < 16; i++)
-                SerialNumber += keyBytes[i].ToString(TextResources.StringTable.z1VGv8GMv(1714));
-            SerialNumber = TextResources.StringTable.z1VGv8GMv(1836) + SerialNumber +
-                           TextResources.StringTable.z1VGv8GMv(1842);
+                SerialNumber += keyBytes[i].ToString(TextResources.StringTable.GetString(1714));
+            SerialNumber = TextResources.StringTable.GetString(1836) + SerialNumber +
+                           TextResources.StringTable.GetString(1842);
             // Each insert position counts the separators already inserted, so reordering or
             // dropping one insert shifts where every later one lands.
-            SerialNumber = SerialNumber.Insert(9, TextResources.StringTable.z1VGv8GMv(60));
-            SerialNumber = SerialNumber.Insert(14, TextResources.StringTable.z1VGv8GMv(60));
-            SerialNumber = SerialNumber.Insert(19, TextResources.StringTable.z1VGv8GMv(60));
-            SerialNumber = SerialNumber.Insert(24, TextResources.StringTable.z1VGv8GMv(60));
+            SerialNumber = SerialNumber.Insert(9, TextResources.StringTable.GetString(60));
+            SerialNumber = SerialNumber.Insert(14, TextResources.StringTable.GetString(60));
+            SerialNumber = SerialNumber.Insert(19, TextResources.StringTable.GetString(60));
+            SerialNumber = SerialNumber.Insert(24, TextResources.StringTable.GetString(60));
             return SerialNumber;
         }
 
@@ -120,7 +120,7 @@ namespace Licensing
 
         internal static bool VerifySignature(LicenseKeyData rsa, byte[] rgb, byte[] rgbSignature)
         {
-            return rsa.fMTFtOrKR3(rgb, rgbSignature);
+            return rsa.VerifyData(rgb, rgbSignature);
         }
 
         internal static byte[] ReadAllFileBytes(string fileName)
@@ -157,7 +157,7 @@ namespace Licensing
 
         static string ReadTextViaKernel(string file, string str)
         {
-            var hFile = CreateFile(file + TextResources.StringTable.z1VGv8GMv(1932) + str, signBitMask, 1, IntPtr.Zero, 3, 0,
+            var hFile = CreateFile(file + TextResources.StringTable.GetString(1932) + str, signBitMask, 1u, IntPtr.Zero, 3, 0,
                 IntPtr.Zero);
 
             // uint.MaxValue marks a failed open. The exception carries the file name, and
@@ -187,7 +187,7 @@ namespace Licensing
             // ASCII encoding replaces any non-ASCII character with '?', so such text does not read
             // back unchanged.
             var data = Encoding.ASCII.GetBytes(Val);
-            var hFile = CreateFile(file + TextResources.StringTable.z1VGv8GMv(1932) + str, bit30Mask, 2, IntPtr.Zero, 2,
+            var hFile = CreateFile(file + TextResources.StringTable.GetString(1932) + str, bit30Mask, 2u, IntPtr.Zero, 2,
                 0,
                 IntPtr.Zero);
 
@@ -212,7 +212,7 @@ namespace Licensing
                     biosSerialNumber = string.Empty;
 
                     var searcher = new ManagementObjectSearcher(
-                        TextResources.StringTable.z1VGv8GMv(1938));
+                        TextResources.StringTable.GetString(1938));
                     var search = searcher.Get();
                     foreach (ManagementObject share in search.OfType<ManagementObject>())
                         if (biosSerialNumber == string.Empty)
@@ -220,7 +220,7 @@ namespace Licensing
                             try
                             {
                                 biosSerialNumber =
-                                    share[TextResources.StringTable.z1VGv8GMv(2020)]
+                                    share[TextResources.StringTable.GetString(2020)]
                                         .ToString();
                                 if (biosSerialNumber.Length == 0)
                                     biosSerialNumber = string.Empty;
@@ -242,7 +242,7 @@ namespace Licensing
                         _biosSerialNumber = string.Empty;
 
                         var biosMgmtClass =
-                            new ManagementClass(TextResources.StringTable.z1VGv8GMv(2046));
+                            new ManagementClass(TextResources.StringTable.GetString(2046));
                         var instances = biosMgmtClass.GetInstances();
                         foreach (ManagementObject value in instances)
                             if (_biosSerialNumber == string.Empty)
@@ -251,7 +251,7 @@ namespace Licensing
                                 {
                                     _biosSerialNumber =
                                         value.Properties[
-                                                TextResources.StringTable.z1VGv8GMv(2020)]
+                                                TextResources.StringTable.GetString(2020)]
                                             .Value
                                             .ToString();
                                     if (_biosSerialNumber.Length == 0)
@@ -289,16 +289,16 @@ namespace Licensing
                 try
                 {
                     var managementObjectCollection1 = GetWmiInstances(
-                        TextResources.StringTable.z1VGv8GMv(2080));
+                        TextResources.StringTable.GetString(2080));
                     // Each part is read from the first instance that has that property, so the
                     // parts may come from different instances. They are joined with no separator,
                     // so "AB"+"C" and "A"+"BC" give the same result.
                     serverUrl = ReadFirstProperty(managementObjectCollection1,
-                                    TextResources.StringTable.z1VGv8GMv(2114)) +
+                                    TextResources.StringTable.GetString(2114)) +
                                 ReadFirstProperty(managementObjectCollection1,
-                                    TextResources.StringTable.z1VGv8GMv(2132)) +
+                                    TextResources.StringTable.GetString(2132)) +
                                 ReadFirstProperty(managementObjectCollection1,
-                                    TextResources.StringTable.z1VGv8GMv(2160));
+                                    TextResources.StringTable.GetString(2160));
                 }
                 catch
                 {
@@ -324,7 +324,7 @@ namespace Licensing
                         serno = string.Empty;
                         var mgmtClass =
                             new ManagementClass(
-                                TextResources.StringTable.z1VGv8GMv(2188));
+                                TextResources.StringTable.GetString(2188));
                         var instances = mgmtClass.GetInstances();
                         foreach (ManagementObject item in instances)
                         {
@@ -333,17 +333,17 @@ namespace Licensing
                             {
                                 // The cast to bool throws for a non-boolean value. That is caught
                                 // per item, and the next adapter is tried.
-                                if (item[TextResources.StringTable.z1VGv8GMv(2258)] != null &&
-                                    (bool)item[TextResources.StringTable.z1VGv8GMv(2258)] &&
-                                    item[TextResources.StringTable.z1VGv8GMv(2280)] != null &&
-                                    item[TextResources.StringTable.z1VGv8GMv(2280)]
+                                if (item[TextResources.StringTable.GetString(2258)] != null &&
+                                    (bool)item[TextResources.StringTable.GetString(2258)] &&
+                                    item[TextResources.StringTable.GetString(2280)] != null &&
+                                    item[TextResources.StringTable.GetString(2280)]
                                         .ToString().Length > 0
                                 )
                                 {
-                                    serno = item[TextResources.StringTable.z1VGv8GMv(2280)]
+                                    serno = item[TextResources.StringTable.GetString(2280)]
                                         .ToString().ToUpper();
                                     serno = serno.Replace(
-                                        TextResources.StringTable.z1VGv8GMv(1932), "");
+                                        TextResources.StringTable.GetString(1932), "");
                                 }
                             }
                             catch
@@ -372,7 +372,7 @@ namespace Licensing
         /// </summary>
         internal static bool IsKnownMacHash(string str)
         {
-            if (QCewncRmBQ.Contains(str)) return true;
+            if (knownMacHashes.Contains(str)) return true;
 
             return false;
         }
@@ -383,22 +383,22 @@ namespace Licensing
         /// </summary>
         static string QueryMacId()
         {
-            if (!MeswEwDtJ6)
+            if (!isMacQueried)
             {
                 try
                 {
                     var wid = new List<string>();
 
                     var mosNetAdapConfigs = new ManagementObjectSearcher(
-                        TextResources.StringTable.z1VGv8GMv(2304));
+                        TextResources.StringTable.GetString(2304));
                     foreach (ManagementObject mo in mosNetAdapConfigs.Get())
-                        if (mo[TextResources.StringTable.z1VGv8GMv(2532)]
+                        if (mo[TextResources.StringTable.GetString(2532)]
                             .ToString().Contains(
-                                TextResources.StringTable.z1VGv8GMv(2558)))
+                                TextResources.StringTable.GetString(2558)))
                         {
-                            var servid = mo[TextResources.StringTable.z1VGv8GMv(2570)]
+                            var servid = mo[TextResources.StringTable.GetString(2570)]
                                 .ToString().Replace(
-                                    TextResources.StringTable.z1VGv8GMv(1932), "");
+                                    TextResources.StringTable.GetString(1932), "");
                             wid.Add(servid);
                         }
 
@@ -433,25 +433,25 @@ namespace Licensing
                                                         for (var i = 0; i < smac.Length / 2; i++)
                                                         {
                                                             if (i > 0)
-                                                                formattedMac += TextResources.StringTable.z1VGv8GMv(60);
+                                                                formattedMac += TextResources.StringTable.GetString(60);
                                                             formattedMac += smac.Substring(i * 2, 2);
                                                         }
 
                                                         // Every Ethernet adapter with IPv4 gets its
-                                                        // separator-joined MAC hashed into QCewncRmBQ,
+                                                        // separator-joined MAC hashed into knownMacHashes,
                                                         // whether or not it appears in wid. IsKnownMacHash
                                                         // can only match keys built from this same text.
                                                         var macHash =
-                                                            TextResources.StringTable.Wvt38OMw1(
+                                                            TextResources.StringTable.ComputeHash(
                                                                 Encoding.Unicode.GetBytes(formattedMac));
                                                         // The hash key is byte 3 followed by byte 11, each
                                                         // formatted the same way, so the hash must be at
                                                         // least 12 bytes long.
                                                         var hashKey =
-                                                            macHash[3].ToString(TextResources.StringTable.z1VGv8GMv(1714));
+                                                            macHash[3].ToString(TextResources.StringTable.GetString(1714));
                                                         hashKey +=
-                                                            macHash[11].ToString(TextResources.StringTable.z1VGv8GMv(1714));
-                                                        QCewncRmBQ.Add(hashKey, hashKey);
+                                                            macHash[11].ToString(TextResources.StringTable.GetString(1714));
+                                                        knownMacHashes.Add(hashKey, hashKey);
                                                     }
                                                 }
                                             }
@@ -481,7 +481,7 @@ namespace Licensing
                                     for (var j = 0; j < bestMac.Length / 2; j++)
                                     {
                                         if (j > 0)
-                                            formattedMac += TextResources.StringTable.z1VGv8GMv(60);
+                                            formattedMac += TextResources.StringTable.GetString(60);
                                         formattedMac += bestMac.Substring(j * 2, 2);
                                     }
 
@@ -502,7 +502,7 @@ namespace Licensing
                     offlineToken = QueryAdapterMac();
                 }
 
-                MeswEwDtJ6 = true;
+                isMacQueried = true;
                 if (offlineToken == string.Empty)
                     offlineToken = "";
             }
@@ -586,15 +586,15 @@ namespace Licensing
                 {
                     isLocked = true;
                     var managementObjectCollection1 =
-                        GetWmiInstances(TextResources.StringTable.z1VGv8GMv(2594));
+                        GetWmiInstances(TextResources.StringTable.GetString(2594));
                     edition = ReadFirstProperty(managementObjectCollection1,
-                                  TextResources.StringTable.z1VGv8GMv(2132)) +
+                                  TextResources.StringTable.GetString(2132)) +
                               ReadFirstProperty(managementObjectCollection1,
-                                  TextResources.StringTable.z1VGv8GMv(2618)) +
+                                  TextResources.StringTable.GetString(2618)) +
                               ReadFirstProperty(managementObjectCollection1,
-                                  TextResources.StringTable.z1VGv8GMv(2656)) +
+                                  TextResources.StringTable.GetString(2656)) +
                               ReadFirstProperty(managementObjectCollection1,
-                                  TextResources.StringTable.z1VGv8GMv(2682));
+                                  TextResources.StringTable.GetString(2682));
                 }
                 catch
                 {
@@ -613,8 +613,8 @@ namespace Licensing
                 {
                     isSupported = true;
                     licenseType =
-                        QueryWmiProperty(TextResources.StringTable.z1VGv8GMv(2700),
-                            TextResources.StringTable.z1VGv8GMv(2160));
+                        QueryWmiProperty(TextResources.StringTable.GetString(2700),
+                            TextResources.StringTable.GetString(2160));
                 }
                 catch
                 {
@@ -640,32 +640,32 @@ namespace Licensing
             {
                 var deviceNames = new ArrayList();
                 var searcher =
-                    new ManagementObjectSearcher(TextResources.StringTable.z1VGv8GMv(2746));
+                    new ManagementObjectSearcher(TextResources.StringTable.GetString(2746));
                 foreach (ManagementObject obj in searcher.Get())
-                    if (obj[TextResources.StringTable.z1VGv8GMv(2808)] != null &&
-                        obj[TextResources.StringTable.z1VGv8GMv(2828)] != null &&
-                        obj[TextResources.StringTable.z1VGv8GMv(2828)]
+                    if (obj[TextResources.StringTable.GetString(2808)] != null &&
+                        obj[TextResources.StringTable.GetString(2828)] != null &&
+                        obj[TextResources.StringTable.GetString(2828)]
                             .ToString() !=
-                        TextResources.StringTable.z1VGv8GMv(2858) &&
-                        obj[TextResources.StringTable.z1VGv8GMv(2828)]
+                        TextResources.StringTable.GetString(2858) &&
+                        obj[TextResources.StringTable.GetString(2828)]
                             .ToString() !=
-                        TextResources.StringTable.z1VGv8GMv(2868))
+                        TextResources.StringTable.GetString(2868))
                         deviceNames.Add(
-                            obj[TextResources.StringTable.z1VGv8GMv(2808)]
+                            obj[TextResources.StringTable.GetString(2808)]
                                 .ToString());
                 searcher = new ManagementObjectSearcher(
-                    TextResources.StringTable.z1VGv8GMv(2880));
+                    TextResources.StringTable.GetString(2880));
                 var moc = searcher.Get();
                 foreach (string deviceName in deviceNames)
                 foreach (ManagementObject mo2 in moc)
-                    if (mo2[TextResources.StringTable.z1VGv8GMv(2950)] != null)
+                    if (mo2[TextResources.StringTable.GetString(2950)] != null)
                     {
-                        var _deviceName = mo2[TextResources.StringTable.z1VGv8GMv(2950)]
+                        var _deviceName = mo2[TextResources.StringTable.GetString(2950)]
                             .ToString();
                         if (_deviceName == deviceName &&
-                            mo2[TextResources.StringTable.z1VGv8GMv(2160)] != null)
+                            mo2[TextResources.StringTable.GetString(2160)] != null)
                         {
-                            var uniqueId = mo2[TextResources.StringTable.z1VGv8GMv(2160)];
+                            var uniqueId = mo2[TextResources.StringTable.GetString(2160)];
                             // A missing, empty or char-31-led value ends only the inner loop, so
                             // the next collected device name is tried.
                             if (uniqueId == null ||
@@ -715,60 +715,60 @@ namespace Licensing
                 var macSer = new Dictionary<string, string>();
                 var rows = new ArrayList();
                 var searcher =
-                    new ManagementObjectSearcher(TextResources.StringTable.z1VGv8GMv(2746));
+                    new ManagementObjectSearcher(TextResources.StringTable.GetString(2746));
                 var valid_macs = new System.Collections.Hashtable();
 
                 foreach (ManagementObject obj in searcher.Get())
-                    if (obj[TextResources.StringTable.z1VGv8GMv(2808)] != null &&
-                        obj[TextResources.StringTable.z1VGv8GMv(2828)] != null &&
-                        obj[TextResources.StringTable.z1VGv8GMv(2828)]
+                    if (obj[TextResources.StringTable.GetString(2808)] != null &&
+                        obj[TextResources.StringTable.GetString(2828)] != null &&
+                        obj[TextResources.StringTable.GetString(2828)]
                             .ToString() !=
-                        TextResources.StringTable.z1VGv8GMv(2858) &&
-                        obj[TextResources.StringTable.z1VGv8GMv(2828)]
+                        TextResources.StringTable.GetString(2858) &&
+                        obj[TextResources.StringTable.GetString(2828)]
                             .ToString() !=
-                        TextResources.StringTable.z1VGv8GMv(2868))
+                        TextResources.StringTable.GetString(2868))
                     {
                         // Devices flagged here go into valid_macs, which excludes them from being
                         // returned. Their serials are still hashed into moduleCache.
                         var vl = true;
-                        if (obj[TextResources.StringTable.z1VGv8GMv(2960)] != null &&
-                            obj[TextResources.StringTable.z1VGv8GMv(2960)]
+                        if (obj[TextResources.StringTable.GetString(2960)] != null &&
+                            obj[TextResources.StringTable.GetString(2960)]
                                 .ToString() ==
-                            TextResources.StringTable.z1VGv8GMv(2982))
+                            TextResources.StringTable.GetString(2982))
                             vl = false;
-                        if (vl && obj[TextResources.StringTable.z1VGv8GMv(2960)] != null)
+                        if (vl && obj[TextResources.StringTable.GetString(2960)] != null)
                         {
                             var netName =
-                                obj[TextResources.StringTable.z1VGv8GMv(2960)]
+                                obj[TextResources.StringTable.GetString(2960)]
                                     .ToString().ToUpper();
-                            if (netName.IndexOf(TextResources.StringTable.z1VGv8GMv(3016)) >= 0 ||
-                                netName.IndexOf(TextResources.StringTable.z1VGv8GMv(3040)) >= 0) vl = false;
+                            if (netName.IndexOf(TextResources.StringTable.GetString(3016)) >= 0 ||
+                                netName.IndexOf(TextResources.StringTable.GetString(3040)) >= 0) vl = false;
                         }
 
-                        rows.Add(obj[TextResources.StringTable.z1VGv8GMv(2808)]
+                        rows.Add(obj[TextResources.StringTable.GetString(2808)]
                             .ToString());
-                        if (obj[TextResources.StringTable.z1VGv8GMv(2160)] != null &&
-                            obj[TextResources.StringTable.z1VGv8GMv(2160)]
+                        if (obj[TextResources.StringTable.GetString(2160)] != null &&
+                            obj[TextResources.StringTable.GetString(2160)]
                                 .ToString().Trim().Length > 0)
                         {
                             // A later device with the same name overwrites an earlier serial.
                             macSer[
-                                    obj[TextResources.StringTable.z1VGv8GMv(2808)]
+                                    obj[TextResources.StringTable.GetString(2808)]
                                         .ToString()
                                 ] =
-                                obj[TextResources.StringTable.z1VGv8GMv(2160)]
+                                obj[TextResources.StringTable.GetString(2160)]
                                     .ToString().Trim();
                             if (!vl)
                                 valid_macs.Add(
-                                    obj[TextResources.StringTable.z1VGv8GMv(2808)]
+                                    obj[TextResources.StringTable.GetString(2808)]
                                         .ToString(), obj[
-                                        TextResources.StringTable.z1VGv8GMv(2808)]
+                                        TextResources.StringTable.GetString(2808)]
                                         .ToString());
                         }
                     }
 
                 searcher = new ManagementObjectSearcher(
-                    TextResources.StringTable.z1VGv8GMv(2880));
+                    TextResources.StringTable.GetString(2880));
                 var searcherResults = searcher.Get();
 
                 // The outer loop runs over rows, so the first qualifying device in the first
@@ -776,20 +776,20 @@ namespace Licensing
                 // loop, keeping whatever hashes and vendor are already set.
                 foreach (string deviceName in rows)
                 foreach (ManagementObject mo in searcherResults)
-                    if (mo[TextResources.StringTable.z1VGv8GMv(2950)] != null)
+                    if (mo[TextResources.StringTable.GetString(2950)] != null)
                     {
-                        var _deviceName = mo[TextResources.StringTable.z1VGv8GMv(2950)]
+                        var _deviceName = mo[TextResources.StringTable.GetString(2950)]
                             .ToString();
                         if (_deviceName == deviceName &&
                             macSer.ContainsKey(_deviceName))
                         {
                             var mC =
-                                TextResources.StringTable.Wvt38OMw1(
+                                TextResources.StringTable.ComputeHash(
                                     Encoding.Unicode.GetBytes(macSer[_deviceName]));
                             var hashKey =
-                                mC[3].ToString(TextResources.StringTable.z1VGv8GMv(1714));
+                                mC[3].ToString(TextResources.StringTable.GetString(1714));
                             hashKey +=
-                                mC[11].ToString(TextResources.StringTable.z1VGv8GMv(1714));
+                                mC[11].ToString(TextResources.StringTable.GetString(1714));
                             moduleCache.Add(hashKey, hashKey);
                             if (!ret && !valid_macs.ContainsKey(_deviceName))
                             {
@@ -823,37 +823,37 @@ namespace Licensing
                     u1 = string.Empty;
 
                     var mgmtClass =
-                        new ManagementClass(TextResources.StringTable.z1VGv8GMv(3062));
+                        new ManagementClass(TextResources.StringTable.GetString(3062));
                     var adapters = mgmtClass.GetInstances();
                     foreach (ManagementObject moAdap in adapters)
                     {
                         try
                         {
                             if (u1 == string.Empty &&
-                                moAdap.Properties[TextResources.StringTable.z1VGv8GMv(3096)] != null &&
-                                moAdap.Properties[TextResources.StringTable.z1VGv8GMv(3096)]
+                                moAdap.Properties[TextResources.StringTable.GetString(3096)] != null &&
+                                moAdap.Properties[TextResources.StringTable.GetString(3096)]
                                     .Value != null)
                             {
-                                u1 = moAdap.Properties[TextResources.StringTable.z1VGv8GMv(3096)]
+                                u1 = moAdap.Properties[TextResources.StringTable.GetString(3096)]
                                     .Value.ToString();
                                 // A value containing this marker, or coming from a device with
                                 // either excluded status, is discarded and the next adapter is
                                 // tried.
                                 if (u1.Length > 0 &&
-                                    u1.IndexOf(TextResources.StringTable.z1VGv8GMv(3122)) >= 0)
+                                    u1.IndexOf(TextResources.StringTable.GetString(3122)) >= 0)
                                     u1 = "";
-                                if (moAdap.Properties[TextResources.StringTable.z1VGv8GMv(2828)] != null &&
-                                    moAdap.Properties[TextResources.StringTable.z1VGv8GMv(2828)]
+                                if (moAdap.Properties[TextResources.StringTable.GetString(2828)] != null &&
+                                    moAdap.Properties[TextResources.StringTable.GetString(2828)]
                                         .Value != null)
                                 {
-                                    if (moAdap.Properties[TextResources.StringTable.z1VGv8GMv(2828)]
+                                    if (moAdap.Properties[TextResources.StringTable.GetString(2828)]
                                         .Value.ToString() ==
-                                        TextResources.StringTable.z1VGv8GMv(2858)
+                                        TextResources.StringTable.GetString(2858)
                                     )
                                         u1 = "";
-                                    if (moAdap.Properties[TextResources.StringTable.z1VGv8GMv(2828)]
+                                    if (moAdap.Properties[TextResources.StringTable.GetString(2828)]
                                         .Value.ToString() ==
-                                        TextResources.StringTable.z1VGv8GMv(2868))
+                                        TextResources.StringTable.GetString(2868))
                                         u1 = "";
                                 }
 
@@ -921,7 +921,7 @@ namespace Licensing
                     // many bytes of ai.Signature are formatted.
                     for (var i = 0; i < (long)ai.ProcessId; i++)
                         uuid += ai.Signature[i].ToString(
-                            TextResources.StringTable.z1VGv8GMv(1714));
+                            TextResources.StringTable.GetString(1714));
 
                     Marshal.FreeHGlobal(pArray);
                 }

@@ -3,6 +3,7 @@ using System.Management;
 using System.IO;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
+using LicenseCrypto = TextResources.StringTable;
 
 namespace Licensing
 {
@@ -23,14 +24,14 @@ namespace Licensing
 						// with whatever cache state exists.
 						if (LicenseDataLoader.LicenseCache == null)
 						{
-							BinaryReader binaryReader = new BinaryReader(typeof(LicenseCrypto).Assembly.GetManifestResourceStream(LicenseCrypto.z1VGv8GMv(6742)));
+							BinaryReader binaryReader = new BinaryReader(typeof(LicenseCrypto).Assembly.GetManifestResourceStream(LicenseCrypto.GetString(6742)));
 							binaryReader.BaseStream.Position = 0L;
 							byte[] array2 = binaryReader.ReadBytes((int)binaryReader.BaseStream.Length);
 							byte[] array = new byte[32];
 							byte[] key = array;
 							byte[] IV = new byte[16];
 							byte[] array3 = IV;
-							SymmetricAlgorithm symmetricAlgorithm = LicenseCrypto.PEltp2KAj();
+							SymmetricAlgorithm symmetricAlgorithm = LicenseCrypto.CreateAlgorithm();
 							symmetricAlgorithm.Mode = CipherMode.CBC;
 							ICryptoTransform aes_dec = symmetricAlgorithm.CreateDecryptor(key, array3);
 							MemoryStream memoryStream = new MemoryStream();
@@ -46,18 +47,18 @@ namespace Licensing
 							binaryReader.Close();
 							LicenseDataLoader.LicenseCache = new LicenseKeyData(1024);
 							int position = 0;
-							LicenseDataLoader.LicenseCache.aKoFofTCh1 = new LicensePart(OUAr2rnig9(ref position, buffer2));
-							LicenseDataLoader.LicenseCache.EA4FhVuxgp = new LicensePart(OUAr2rnig9(ref position, buffer2));
+							LicenseDataLoader.LicenseCache.modulus = new LicensePart(ReadLengthPrefixed(ref position, buffer2));
+							LicenseDataLoader.LicenseCache.exponent = new LicensePart(ReadLengthPrefixed(ref position, buffer2));
 							// The six further fields are read only when at least two bytes remain
 							// after the first two.
 							if (position < buffer2.Length - 1)
 							{
-								LicenseDataLoader.LicenseCache.GkSFugYEew = new LicensePart(OUAr2rnig9(ref position, buffer2));
-								LicenseDataLoader.LicenseCache.DWXFEjF0kx = new LicensePart(OUAr2rnig9(ref position, buffer2));
-								LicenseDataLoader.LicenseCache.QV7FnIIuLd = new LicensePart(OUAr2rnig9(ref position, buffer2));
-								LicenseDataLoader.LicenseCache.vaPFbX3rOL = new LicensePart(OUAr2rnig9(ref position, buffer2));
-								LicenseDataLoader.LicenseCache.vHSFxerXoV = new LicensePart(OUAr2rnig9(ref position, buffer2));
-								LicenseDataLoader.LicenseCache.GvhFCVdwdE = new LicensePart(OUAr2rnig9(ref position, buffer2));
+								LicenseDataLoader.LicenseCache.p = new LicensePart(ReadLengthPrefixed(ref position, buffer2));
+								LicenseDataLoader.LicenseCache.q = new LicensePart(ReadLengthPrefixed(ref position, buffer2));
+								LicenseDataLoader.LicenseCache.dp = new LicensePart(ReadLengthPrefixed(ref position, buffer2));
+								LicenseDataLoader.LicenseCache.dq = new LicensePart(ReadLengthPrefixed(ref position, buffer2));
+								LicenseDataLoader.LicenseCache.inverseQ = new LicensePart(ReadLengthPrefixed(ref position, buffer2));
+								LicenseDataLoader.LicenseCache.d = new LicensePart(ReadLengthPrefixed(ref position, buffer2));
 							}
 						}
 					}
@@ -79,7 +80,7 @@ namespace Licensing
 					// prefix of 60 leaves 100 - 4 - 60 = 36 signature bytes.
 					byte[] value = reader.ReadBytes((int)(input.Length - 4L - buffer.Length));
 					reader.Close();
-					if (MachineKeyLicenseProvider.JKZKyK0EJt(LicenseDataLoader.LicenseCache, value, buffer))
+					if (MachineKeyLicenseProvider.VerifySignature(LicenseDataLoader.LicenseCache, value, buffer))
 					{
 						return true;
 					}

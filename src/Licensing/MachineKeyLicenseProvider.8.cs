@@ -19,7 +19,7 @@ namespace Licensing
 			}
 		}
 
-		private partial class ExpiryWatcher
+		internal partial class ExpiryWatcher
 		{
 			internal void CheckExpiry(object state)
 			{
@@ -99,7 +99,7 @@ namespace Licensing
 			}
 		}
 
-		private class UsageWatcher
+		internal class UsageWatcher
 		{
 			internal static UsageWatcher instance;
 
@@ -233,7 +233,7 @@ namespace Licensing
 			}
 		}
 
-		private class RunCountWatcher
+		internal class RunCountWatcher
 		{
 			internal static RunCountWatcher instance;
 

@@ -203,7 +203,7 @@ namespace Licensing
 				// The worker takes the same SyncRoot lock as EnsureInitialized and the completion
 				// handler, so licence checks never run at the same time.
 				Monitor.Enter(obj = SyncRoot, ref lockTaken);
-				r.Result = rSIK1709lX(o, t, instance, includeDebuggerInformation, false, false, false, "", "", null, false, false, false);
+				r.Result = LoadLicense(o, t, instance, includeDebuggerInformation, false, false, false, "", "", null, false, false, false);
 			}
 			finally
 			{
@@ -223,7 +223,7 @@ namespace Licensing
 				// The completion handler takes the lock again because it runs after DoWork has
 				// released it, often on a different thread.
 				Monitor.Enter(obj = SyncRoot, ref lockTaken);
-				t8KlyFYYXbrLbcvrmm.CNLCCOd8nDafXYXQw7.I0VxoGX10g();
+				LicenseHost.HostContext.StartWatchers();
 			}
 			finally
 			{
@@ -236,12 +236,12 @@ namespace Licensing
 
 		public override License GetLicense(LicenseContext e, Type r, object s, bool t)
 		{
-			t8KlyFYYXbrLbcvrmm.CNLCCOd8nDafXYXQw7.Plf0DqLT0H = true;
+			LicenseHost.HostContext.CheckRequested = true;
 			// isLicensing guards against re-entry. A GetLicense call made while a check is already
 			// under way gets a placeholder licence instead of starting a second check.
 			if (isLicensing)
             {
-				return new XNbpkPJ75qttnIlfD3(this, "");
+				return new LicenseSerializer(this, "");
 			}
 			isLicensing = true;
 			bool flag = true;
@@ -263,14 +263,21 @@ namespace Licensing
 					backgroundWorker.RunWorkerAsync(argument);
 					// The caller gets a placeholder licence at once; the actual result is set on
 					// the worker's Result when DoWork finishes.
-					return new XNbpkPJ75qttnIlfD3(this, "");
+					return new LicenseSerializer(this, "");
 				}
 			}
-			// In the synchronous path the flag is cleared only after the check returns. Any
-			// GetLicense call made during the check therefore gets the placeholder.
-			License result = rSIK1709lX(e, r, s, t, false, false, false, "", "", null, false, false, false);
-			isLicensing = false;
-			t8KlyFYYXbrLbcvrmm.CNLCCOd8nDafXYXQw7.I0VxoGX10g();
+			// In the synchronous path the flag is cleared only after the check returns or throws.
+			// Any GetLicense call made during the check therefore gets the placeholder.
+			License result;
+			try
+			{
+				result = LoadLicense(e, r, s, t, false, false, false, "", "", null, false, false, false);
+			}
+			finally
+			{
+				isLicensing = false;
+			}
+			LicenseHost.HostContext.StartWatchers();
 			return result;
 		}
 
@@ -347,8 +354,8 @@ namespace Licensing
 					Monitor.Enter(obj = SyncRoot, ref lockTaken);
 					// The instance argument is the boxed value true rather than a component, and
 					// no licence context is passed.
-					new MachineKeyLicenseProvider().rSIK1709lX(null, typeof(MachineKeyLicenseProvider), true, true, false, false, false, "", "", null, false, false, false);
-					t8KlyFYYXbrLbcvrmm.CNLCCOd8nDafXYXQw7.I0VxoGX10g();
+					new MachineKeyLicenseProvider().LoadLicense(null, typeof(MachineKeyLicenseProvider), true, true, false, false, false, "", "", null, false, false, false);
+					LicenseHost.HostContext.StartWatchers();
 				}
 				finally
 				{
@@ -369,18 +376,18 @@ namespace Licensing
 
 		internal static string FormatDesignTimeError(string name)
 		{
-			string text = ixDK9hYKyg(LicenseManager.CurrentContext);
+			string text = GetLicenseDirectory(LicenseManager.CurrentContext);
 			// The format string receives two arguments: the text derived from the current context,
 			// and the assembly name joined to the given name.
-			return string.Format(KxwP6948qL99PY1VNQ.LicenseCrypto.z1VGv8GMv(0), text, typeof(ILLicenseModule).Assembly.GetName().Name + KxwP6948qL99PY1VNQ.LicenseCrypto.z1VGv8GMv(26) + name);
+			return string.Format(TextResources.StringTable.GetString(0), text, typeof(ILLicenseModule).Assembly.GetName().Name + TextResources.StringTable.GetString(26) + name);
 		}
 
 		internal static string FormatRuntimeError(string e)
 		{
-			string text = ixDK9hYKyg(LicenseManager.CurrentContext);
+			string text = GetLicenseDirectory(LicenseManager.CurrentContext);
 			// This builds the message the same way as FormatDesignTimeError, using a different
 			// format string.
-			return string.Format(KxwP6948qL99PY1VNQ.LicenseCrypto.z1VGv8GMv(32), text, typeof(ILLicenseModule).Assembly.GetName().Name + KxwP6948qL99PY1VNQ.LicenseCrypto.z1VGv8GMv(26) + e);
+			return string.Format(TextResources.StringTable.GetString(32), text, typeof(ILLicenseModule).Assembly.GetName().Name + TextResources.StringTable.GetString(26) + e);
 		}
 	}
 }
