@@ -11,8 +11,6 @@ namespace Licensing
 {
 	internal partial class MachineKeyLicenseProvider : LicenseProvider
 	{
-		private static DateTime lastCheckTime;
-
 		/// <summary>
 		/// The licence check. The licence comes from licenseBytes when they are handed in, else from
 		/// the licence file beside the module; one that cannot be found, read or verified is no
@@ -29,9 +27,9 @@ namespace Licensing
 			LicenseDataLoader loader = null;
 			try
 			{
-				licenseFile = Path.Combine(GetLicenseDirectory(context), fileName);
 				if (bytes == null)
 				{
+					licenseFile = Path.Combine(GetLicenseDirectory(context), fileName);
 					bytes = File.ReadAllBytes(licenseFile);
 				}
 				if (LicenseDataLoader.TryLoadLicense(bytes))
@@ -138,7 +136,8 @@ namespace Licensing
 
 		/// <summary>
 		/// Starts the watchers that are not running yet: the expiry and usage checks repeat every
-		/// HeartbeatSeconds, the run count is checked once a run.
+		/// HeartbeatSeconds, the run count is checked once a run, and the clock every HeartbeatSeconds
+		/// when the licence does not allow clock rollback.
 		/// </summary>
 		internal static void StartWatchers()
 		{
@@ -160,6 +159,12 @@ namespace Licensing
 				if (RunCountWatcher.instance != null && RunCountWatcher.instance.timer == null)
 				{
 					RunCountWatcher.instance.timer = new System.Threading.Timer(new TimerCallback(RunCountWatcher.instance.CheckRunCount), null, 0, Timeout.Infinite);
+				}
+				if (!DataLoader.AllowClockRollback && validationTimer == null)
+				{
+					validationTimer = new System.Timers.Timer(period);
+					validationTimer.Elapsed += new System.Timers.ElapsedEventHandler(CheckClockRollback);
+					validationTimer.Start();
 				}
 			}
 		}

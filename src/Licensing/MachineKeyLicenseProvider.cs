@@ -75,7 +75,7 @@ namespace Licensing
 
 		private static System.Timers.Timer validationTimer;
 
-		private static DateTime lastValidation;
+		private static DateTime lastCheckTime;
 
 		private static byte[] signatureData;
 
