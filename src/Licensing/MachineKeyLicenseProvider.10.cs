@@ -207,8 +207,6 @@ namespace Licensing
 
 			public ExpiryWatcher(LicenseDataLoader settings, LicenseData context, Type targetType, byte[] keyData, byte[] signatureData)
 			{
-				this.keyData = new byte[0];
-				this.signatureData = new byte[0];
 				this.settings = settings;
 				this.context = context;
 				this.targetType = targetType;
