@@ -137,7 +137,7 @@ namespace Licensing
 		/// <summary>
 		/// Starts the watchers that are not running yet: the expiry and usage checks repeat every
 		/// HeartbeatSeconds, the run count is checked once a run, and the clock every HeartbeatSeconds
-		/// when the licence does not allow clock rollback.
+		/// from a first reading taken here, when the licence does not allow clock rollback.
 		/// </summary>
 		internal static void StartWatchers()
 		{
@@ -164,6 +164,7 @@ namespace Licensing
 				{
 					validationTimer = new System.Timers.Timer(period);
 					validationTimer.Elapsed += new System.Timers.ElapsedEventHandler(CheckClockRollback);
+					lastCheckTime = DateTime.Now;
 					validationTimer.Start();
 				}
 			}
