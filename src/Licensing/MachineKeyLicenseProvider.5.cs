@@ -134,10 +134,11 @@ namespace Licensing
                 var totalCount = (int)oFileStream.Length;
                 data = new byte[totalCount];
                 // Stream.Read may return fewer bytes than requested, so reading continues until
-                // the whole length is filled.
+                // the whole length is filled, or throws when the file ends first.
                 while (totalCount > 0)
                 {
                     var read = oFileStream.Read(data, offset, totalCount);
+                    if (read == 0) throw new EndOfStreamException();
                     offset += read;
                     totalCount -= read;
                 }
