@@ -69,6 +69,9 @@ namespace LicenseHost
 		{
 			info.SetLicenseType(status);
 			info.SetConnectionMode(mode);
+			// The watchers set these counts only when they change, so a new check keeps them.
+			info.SetGracePeriod(license.GetGracePeriod());
+			info.SetTimeSkewTolerance(license.GetTimeSkewTolerance());
 			license = info;
 			licenseData = data;
 			licenseFile = file;
