@@ -59,6 +59,25 @@ namespace Licensing.Tests
 			Assert.False(loader.ValueCache.ContainsKey("Dangling"));
 		}
 
+		[Fact]
+		public void TrialFileShorterThanItsLengthFailsToRead()
+		{
+			// sysfs gives each file a length of 4096 bytes but fewer bytes to read.
+			System.Threading.Tasks.Task<byte[]> read = System.Threading.Tasks.Task.Run(() => Provider.ReadAllFileBytes("/sys/kernel/uevent_seqnum"));
+			AggregateException error = Assert.Throws<AggregateException>(() => read.Wait(5000));
+			Assert.IsType<EndOfStreamException>(error.InnerException);
+		}
+
+		[Fact]
+		public void CheckKeepsTheDaysAndRunsCountedSoFar()
+		{
+			HostContext.Current().SetUsedDays(2);
+			HostContext.Current().SetRunCount(3);
+			Assert.Throws<LicenseException>(() => LicenseManager.Validate(typeof(ProtectedComponent)));
+			Assert.Equal(2, HostContext.GetCurrentLicense().GetGracePeriod());
+			Assert.Equal(3, HostContext.GetCurrentLicense().GetTimeSkewTolerance());
+		}
+
 		/// <summary>
 		/// Settings whose limits are all reached, with every message and process-ending flag off.
 		/// </summary>
