@@ -44,7 +44,7 @@ namespace Example
 			Report("LicenseManager.Validate", () => { LicenseManager.Validate(typeof(ProtectedComponent)); return "granted"; });
 			if (args.Length > 0)
 			{
-				Report("new LicenseInfo(" + args[0] + ")", () => new LicenseInfo(File.ReadAllBytes(args[0])).GetLicenseType());
+				Report("new LicenseInfo(" + args[0] + ")", () => new LicenseInfo(File.ReadAllBytes(args[0])).ExpirationDate);
 			}
 			Report("BuildLicenseString", () => "'" + HardwareIdGenerator.BuildLicenseString(true, true, true, true, true, true) + "'");
 			if (args.Length > 1)
