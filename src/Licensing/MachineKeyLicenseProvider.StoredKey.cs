@@ -1,20 +1,9 @@
-using System.Collections;
 using System.ComponentModel;
 
 namespace Licensing
 {
 	internal partial class MachineKeyLicenseProvider : LicenseProvider
 	{
-		/// <summary>
-		/// The MAC hashes that IsKnownMacHash accepts.
-		/// </summary>
-		private static Hashtable knownMacHashes = new Hashtable();
-
-		/// <summary>
-		/// Set once QueryMacId has read the adapters.
-		/// </summary>
-		private static bool isMacQueried;
-
 		/// <summary>
 		/// Makes the stored fingerprint's MAC group (offset 10) and disk group (offset 20) known, for
 		/// the included components, so a licence made before that part went missing still matches.

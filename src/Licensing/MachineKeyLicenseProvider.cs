@@ -127,9 +127,9 @@ namespace Licensing
 
 		private static string offlineToken;
 
-		private static bool hasFeatures;
+		private static bool isMacQueried;
 
-		private static Hashtable featureTable;
+		private static Hashtable knownMacHashes;
 
 		private static string edition;
 
@@ -325,8 +325,8 @@ namespace Licensing
 			registrationId = "";
 			isOfflineAllowed = false;
 			offlineToken = "";
-			hasFeatures = false;
-			featureTable = new Hashtable();
+			isMacQueried = false;
+			knownMacHashes = new Hashtable();
 			edition = "";
 			isLocked = false;
 			licenseType = "";
