@@ -81,11 +81,11 @@ namespace Licensing
         /// <summary>
         /// Never throws. Any exception from the write is swallowed and reported as 0.
         /// </summary>
-        internal static uint WriteLicenseFile(string file, string str, string Val)
+        internal static uint WriteLicenseFile(string folder, string fileName, string content)
         {
             try
             {
-                var bytesWritten = WriteTextViaKernel(Val, file, str);
+                var bytesWritten = WriteTextViaKernel(content, folder, fileName);
                 return bytesWritten;
             }
             catch
@@ -98,11 +98,11 @@ namespace Licensing
         /// <summary>
         /// Never throws. A missing or unreadable file reads as "".
         /// </summary>
-        internal static string ReadLicenseFile(string file, string str)
+        internal static string ReadLicenseFile(string folder, string fileName)
         {
             try
             {
-                return ReadTextViaKernel(file, str);
+                return ReadTextViaKernel(folder, fileName);
             }
             catch
             {
@@ -156,12 +156,12 @@ namespace Licensing
             }
         }
 
-        static string ReadTextViaKernel(string file, string str)
+        static string ReadTextViaKernel(string folder, string fileName)
         {
-            var hFile = CreateFile(file + TextResources.StringTable.GetString(1932) + str, signBitMask, 1u, IntPtr.Zero, 3, 0,
+            var hFile = CreateFile(folder + TextResources.StringTable.GetString(1932) + fileName, signBitMask, fileShareRead, IntPtr.Zero, openExisting, 0,
                 IntPtr.Zero);
 
-            // uint.MaxValue marks a failed open. The exception carries the file name, and
+            // uint.MaxValue marks a failed open. The exception carries the folder, and
             // ReadLicenseFile turns it into "".
             if (hFile != uint.MaxValue)
             {
@@ -179,16 +179,16 @@ namespace Licensing
                 return Encoding.ASCII.GetString(data, 0, data.Length);
             }
             else
-                throw new Exception(file);
+                throw new Exception(folder);
         }
 
-        static uint WriteTextViaKernel(string Val, string file, string str)
+        static uint WriteTextViaKernel(string content, string folder, string fileName)
         {
             uint nBytesWritten = 0;
             // ASCII encoding replaces any non-ASCII character with '?', so such text does not read
             // back unchanged.
-            var data = Encoding.ASCII.GetBytes(Val);
-            var hFile = CreateFile(file + TextResources.StringTable.GetString(1932) + str, bit30Mask, 2u, IntPtr.Zero, 2,
+            var data = Encoding.ASCII.GetBytes(content);
+            var hFile = CreateFile(folder + TextResources.StringTable.GetString(1932) + fileName, genericWrite, fileShareWrite, IntPtr.Zero, createAlways,
                 0,
                 IntPtr.Zero);
 
@@ -918,10 +918,10 @@ namespace Licensing
                     var ai =
                         (AdapterInfo)Marshal.PtrToStructure(
                             pEntry, typeof(AdapterInfo));
-                    // Only the first adapter entry in the buffer is read. ai.ProcessId sets how
-                    // many bytes of ai.Signature are formatted.
-                    for (var i = 0; i < (long)ai.ProcessId; i++)
-                        uuid += ai.Signature[i].ToString(
+                    // Only the first adapter entry in the buffer is read. ai.AddressLength sets how
+                    // many bytes of ai.Address are formatted.
+                    for (var i = 0; i < (long)ai.AddressLength; i++)
+                        uuid += ai.Address[i].ToString(
                             TextResources.StringTable.GetString(1714));
 
                     Marshal.FreeHGlobal(pArray);

@@ -60,41 +60,41 @@ namespace Licensing
 
 		internal struct AdapterInfo
 		{
-			public IntPtr ModuleBase;
-			public int ModuleSize;
+			public IntPtr Next;
+			public int ComboIndex;
 			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
-			public string ExePath;
+			public string AdapterName;
 			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 132)]
-			public string ModuleName;
-			public uint ProcessId;
+			public string Description;
+			public uint AddressLength;
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
-			public byte[] Signature;
-			public int UsageCount;
-			public uint Flags;
-			public uint Priority;
-			public IntPtr Context;
-			public HandleInfo LeftEdge;
-			public HandleInfo TopEdge;
-			public HandleInfo RightEdge;
-			public bool IsPrimary;
-			public HandleInfo BottomEdge;
-			public HandleInfo ExtraEdge;
-			public int Width;
-			public int Height;
+			public byte[] Address;
+			public int Index;
+			public uint Type;
+			public uint DhcpEnabled;
+			public IntPtr CurrentIpAddress;
+			public HandleInfo IpAddressList;
+			public HandleInfo GatewayList;
+			public HandleInfo DhcpServer;
+			public bool HaveWins;
+			public HandleInfo PrimaryWinsServer;
+			public HandleInfo SecondaryWinsServer;
+			public int LeaseObtained;
+			public int LeaseExpires;
 		}
 
 		internal struct HandleInfo
 		{
-			public IntPtr Handle;
-			public FixedText PrimaryName;
-			public FixedText SecondaryName;
-			public int Length;
+			public IntPtr Next;
+			public FixedText IpAddress;
+			public FixedText IpMask;
+			public int Context;
 		}
 
 		internal struct FixedText
 		{
 			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
-			public string Text;
+			public string String;
 		}
 
 		[GeneratedCode("wsdl", "2.0.50727.42")]

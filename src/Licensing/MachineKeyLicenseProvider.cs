@@ -25,21 +25,21 @@ namespace Licensing
 
 		private const uint seedIncrement = 273326509u;
 
-		private const uint bit30Mask = 1073741824u;
+		private const uint genericWrite = 1073741824u;
 
 		private const uint signBitMask = 2147483648u;
 
-		private const uint modeRead = 1u;
+		private const uint fileShareRead = 1u;
 
-		private const uint modeWrite = 2u;
+		private const uint fileShareWrite = 2u;
 
-		private const uint stateIdle = 1u;
+		private const uint createNew = 1u;
 
-		private const uint stateRunning = 2u;
+		private const uint createAlways = 2u;
 
-		private const uint stateStopped = 3u;
+		private const uint openExisting = 3u;
 
-		private const uint stateFaulted = 4u;
+		private const uint openAlways = 4u;
 
 		internal static object SyncRoot;
 
@@ -154,37 +154,37 @@ namespace Licensing
 		private static bool isLoaded;
 
 		[DllImport("user32.dll")]
-		internal static extern bool EnableWindow(IntPtr p0, bool p1);
+		internal static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
 
 		[DllImport("kernel32.dll", SetLastError = true)]
-		public static extern uint GetModuleFileName([In] IntPtr p0, [Out] StringBuilder p1, [MarshalAs(UnmanagedType.U4), In] int p2);
+		public static extern uint GetModuleFileName([In] IntPtr hModule, [Out] StringBuilder lpFilename, [MarshalAs(UnmanagedType.U4), In] int nSize);
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-		internal static extern bool TerminateProcess(IntPtr p0, int p1);
+		internal static extern bool TerminateProcess(IntPtr hProcess, int uExitCode);
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
 		internal static extern IntPtr GetCurrentProcess();
 
 		[DllImport("kernel32", SetLastError = true)]
-		private static extern uint GetFileSize(uint p0, IntPtr p1);
+		private static extern uint GetFileSize(uint hFile, IntPtr lpFileSizeHigh);
 
 		[DllImport("kernel32", SetLastError = true)]
-		private static extern uint ReadFile(uint p0, byte[] p1, uint p2, ref uint p3, IntPtr p4);
+		private static extern uint ReadFile(uint hFile, byte[] lpBuffer, uint nNumberOfBytesToRead, ref uint lpNumberOfBytesRead, IntPtr lpOverlapped);
 
 		[DllImport("kernel32", SetLastError = true)]
-		private static extern uint CreateFile(string p0, uint p1, uint p2, IntPtr p3, uint p4, uint p5, IntPtr p6);
+		private static extern uint CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
 
 		[DllImport("kernel32.dll")]
-		private static extern IntPtr CreateFile(string p0, uint p1, int p2, IntPtr p3, int p4, int p5, IntPtr p6);
+		private static extern IntPtr CreateFile(string lpFileName, uint dwDesiredAccess, int dwShareMode, IntPtr lpSecurityAttributes, int dwCreationDisposition, int dwFlagsAndAttributes, IntPtr hTemplateFile);
 
 		[DllImport("kernel32.dll", SetLastError = true)]
-		private static extern bool WriteFile(uint p0, byte[] p1, uint p2, ref uint p3, IntPtr p4);
+		private static extern bool WriteFile(uint hFile, byte[] lpBuffer, uint nNumberOfBytesToWrite, ref uint lpNumberOfBytesWritten, IntPtr lpOverlapped);
 
 		[DllImport("kernel32.dll", SetLastError = true)]
-		private static extern bool CloseHandle(uint p0);
+		private static extern bool CloseHandle(uint hObject);
 
 		[DllImport("iphlpapi.dll", CharSet = CharSet.Ansi)]
-		internal static extern int GetAdaptersInfo(IntPtr p0, ref long p1);
+		internal static extern int GetAdaptersInfo(IntPtr pAdapterInfo, ref long pOutBufLen);
 
 		private void OnLicenseWorkerDoWork(object e, DoWorkEventArgs r)
 		{
