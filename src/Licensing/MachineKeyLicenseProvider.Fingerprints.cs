@@ -48,9 +48,9 @@ namespace Licensing
             {
                 // The stored key is checked only when it is present and at least 29 characters
                 // long; shorter values are skipped without error.
-                if (useStoredKey && domainName != null && domainName.Length >= 29)
+                if (useStoredKey && machineFingerprint != null && machineFingerprint.Length >= 29)
                 {
-                    CheckStoredKey(domainName, includeComponent1, includeComponent2, includeComponent3, includeComponent4, includeComponent5, includeComponent6);
+                    CheckStoredKey(machineFingerprint, includeComponent1, includeComponent2, includeComponent3, includeComponent4, includeComponent5, includeComponent6);
                 }
 
                 string result;

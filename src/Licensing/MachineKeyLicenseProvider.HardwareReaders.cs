@@ -22,10 +22,10 @@ namespace Licensing
             // The key is built up in the shared static field and the field's final content is
             // returned, so the field also holds the result after the call.
             SerialNumber = "";
-            // A stored computerName of at least 29 characters is used verbatim and no hardware is
+            // A stored hardwareSerial of at least 29 characters is used verbatim and no hardware is
             // queried.
-            if (computerName != null && computerName.Length >= 29)
-                SerialNumber = computerName;
+            if (hardwareSerial != null && hardwareSerial.Length >= 29)
+                SerialNumber = hardwareSerial;
             else
             {
                 try
@@ -205,7 +205,7 @@ namespace Licensing
         {
             // Runs once. The second lookup is tried only if the first one throws, and an empty
             // result is cached like any other.
-            if (!isOnline)
+            if (!isSerialNumberQueried)
             {
                 try
                 {
@@ -233,7 +233,7 @@ namespace Licensing
                             }
                         }
 
-                    contactEmail = biosSerialNumber;
+                    cachedSerialNumber = biosSerialNumber;
                 }
                 catch
                 {
@@ -265,28 +265,28 @@ namespace Licensing
                                 }
                             }
 
-                        contactEmail = _biosSerialNumber;
+                        cachedSerialNumber = _biosSerialNumber;
                     }
                     catch
                     {
                     }
                 }
 
-                isOnline = true;
+                isSerialNumberQueried = true;
             }
 
-            if (contactEmail == string.Empty)
-                contactEmail = "";
-            return contactEmail;
+            if (cachedSerialNumber == string.Empty)
+                cachedSerialNumber = "";
+            return cachedSerialNumber;
         }
 
         static string QuerySystemId()
         {
-            if (!isRegistered)
+            if (!isSystemIdQueried)
             {
                 // Setting the flag before the query means a failed query is not retried for the
                 // life of the process.
-                isRegistered = true;
+                isSystemIdQueried = true;
                 try
                 {
                     var managementObjectCollection1 = GetWmiInstances(
@@ -294,7 +294,7 @@ namespace Licensing
                     // Each part is read from the first instance that has that property, so the
                     // parts may come from different instances. They are joined with no separator,
                     // so "AB"+"C" and "A"+"BC" give the same result.
-                    serverUrl = ReadFirstProperty(managementObjectCollection1,
+                    cachedSystemId = ReadFirstProperty(managementObjectCollection1,
                                     TextResources.StringTable.GetString(2114)) +
                                 ReadFirstProperty(managementObjectCollection1,
                                     TextResources.StringTable.GetString(2132)) +
@@ -305,16 +305,16 @@ namespace Licensing
                 {
                 }
 
-                if (serverUrl == string.Empty)
-                    serverUrl = "";
+                if (cachedSystemId == string.Empty)
+                    cachedSystemId = "";
             }
 
-            return serverUrl;
+            return cachedSystemId;
         }
 
         static string QueryAdapterMac()
         {
-            if (!isOfflineAllowed)
+            if (!isAdapterMacQueried)
             {
                 try
                 {
@@ -353,18 +353,18 @@ namespace Licensing
                         }
                     }
 
-                    registrationId = serno;
+                    cachedAdapterMac = serno;
                 }
                 catch
                 {
                 }
 
-                isOfflineAllowed = true;
+                isAdapterMacQueried = true;
             }
 
-            if (registrationId == string.Empty)
-                registrationId = "";
-            return registrationId;
+            if (cachedAdapterMac == string.Empty)
+                cachedAdapterMac = "";
+            return cachedAdapterMac;
         }
 
         /// <summary>
@@ -486,13 +486,13 @@ namespace Licensing
                                         formattedMac += bestMac.Substring(j * 2, 2);
                                     }
 
-                                    offlineToken = formattedMac;
+                                    cachedMacId = formattedMac;
                                 }
                                 else
                                 {
                                     // With no matched adapter, or after any failure, the result
                                     // comes from QueryAdapterMac instead.
-                                    offlineToken = QueryAdapterMac();
+                                    cachedMacId = QueryAdapterMac();
                                 }
                             }
                         }
@@ -500,15 +500,15 @@ namespace Licensing
                 }
                 catch
                 {
-                    offlineToken = QueryAdapterMac();
+                    cachedMacId = QueryAdapterMac();
                 }
 
                 isMacQueried = true;
-                if (offlineToken == string.Empty)
-                    offlineToken = "";
+                if (cachedMacId == string.Empty)
+                    cachedMacId = "";
             }
 
-            return offlineToken;
+            return cachedMacId;
         }
 
         internal static string QueryWmiProperty(string className, string prop)
@@ -580,15 +580,15 @@ namespace Licensing
 
         static string QueryMotherboardId()
         {
-            // The flag is set inside the try, so a failure leaves edition as "" and it is not
-            // retried.
-            if (!isLocked)
+            // The flag is set inside the try, so a failure leaves cachedMotherboardId as "" and it
+            // is not retried.
+            if (!isMotherboardIdQueried)
                 try
                 {
-                    isLocked = true;
+                    isMotherboardIdQueried = true;
                     var managementObjectCollection1 =
                         GetWmiInstances(TextResources.StringTable.GetString(2594));
-                    edition = ReadFirstProperty(managementObjectCollection1,
+                    cachedMotherboardId = ReadFirstProperty(managementObjectCollection1,
                                   TextResources.StringTable.GetString(2132)) +
                               ReadFirstProperty(managementObjectCollection1,
                                   TextResources.StringTable.GetString(2618)) +
@@ -599,30 +599,30 @@ namespace Licensing
                 }
                 catch
                 {
-                    edition = "";
+                    cachedMotherboardId = "";
                 }
 
-            return edition;
+            return cachedMotherboardId;
         }
 
         static string QueryProcessorId()
         {
             // Queried once. QueryWmiProperty already returns "" on failure, so the catch here only
             // guards the flag assignment.
-            if (!isSupported)
+            if (!isProcessorIdQueried)
                 try
                 {
-                    isSupported = true;
-                    licenseType =
+                    isProcessorIdQueried = true;
+                    cachedProcessorId =
                         QueryWmiProperty(TextResources.StringTable.GetString(2700),
                             TextResources.StringTable.GetString(2160));
                 }
                 catch
                 {
-                    licenseType = "";
+                    cachedProcessorId = "";
                 }
 
-            return licenseType;
+            return cachedProcessorId;
         }
 
         /// <summary>
@@ -633,10 +633,10 @@ namespace Licensing
         {
             // Cached after the first call. A failure is cached too, because the flag is set before
             // the query runs.
-            if (isUpgradable)
-                return region;
-            isUpgradable = true;
-            region = "";
+            if (isDiskSerialQueried)
+                return cachedDiskSerial;
+            isDiskSerialQueried = true;
+            cachedDiskSerial = "";
             try
             {
                 var deviceNames = new ArrayList();
@@ -676,14 +676,14 @@ namespace Licensing
                                 Convert.ToChar(31
                                 ))
                                 break;
-                            region = uniqueId.ToString().Trim();
-                            return region;
+                            cachedDiskSerial = uniqueId.ToString().Trim();
+                            return cachedDiskSerial;
                         }
                     }
             }
             catch
             {
-                region = "";
+                cachedDiskSerial = "";
             }
 
             return "";
@@ -695,7 +695,7 @@ namespace Licensing
         /// </summary>
         internal static bool IsKnownNicHash(string str)
         {
-            if (moduleCache.Contains(str)) return true;
+            if (knownNicHashes.Contains(str)) return true;
 
             return false;
         }
@@ -706,10 +706,10 @@ namespace Licensing
         /// </summary>
         static string QueryNicId()
         {
-            if (isLoggingEnabled)
-                return vendor;
-            isLoggingEnabled = true;
-            vendor = "";
+            if (isNicIdQueried)
+                return cachedNicId;
+            isNicIdQueried = true;
+            cachedNicId = "";
             var ret = false;
             try
             {
@@ -730,7 +730,7 @@ namespace Licensing
                         TextResources.StringTable.GetString(2868))
                     {
                         // Devices flagged here go into valid_macs, which excludes them from being
-                        // returned. Their serials are still hashed into moduleCache.
+                        // returned. Their serials are still hashed into knownNicHashes.
                         var vl = true;
                         if (obj[TextResources.StringTable.GetString(2960)] != null &&
                             obj[TextResources.StringTable.GetString(2960)]
@@ -774,7 +774,7 @@ namespace Licensing
 
                 // The outer loop runs over rows, so the first qualifying device in the first
                 // query's order wins, not in the second query's order. An exception stops the
-                // loop, keeping whatever hashes and vendor are already set.
+                // loop, keeping whatever hashes and cachedNicId are already set.
                 foreach (string deviceName in rows)
                 foreach (ManagementObject mo in searcherResults)
                     if (mo[TextResources.StringTable.GetString(2950)] != null)
@@ -791,11 +791,11 @@ namespace Licensing
                                 mC[3].ToString(TextResources.StringTable.GetString(1714));
                             hashKey +=
                                 mC[11].ToString(TextResources.StringTable.GetString(1714));
-                            moduleCache.Add(hashKey, hashKey);
+                            knownNicHashes.Add(hashKey, hashKey);
                             if (!ret && !valid_macs.ContainsKey(_deviceName))
                             {
                                 ret = true;
-                                vendor = macSer[_deviceName];
+                                cachedNicId = macSer[_deviceName];
                             }
                         }
                     }
@@ -804,9 +804,9 @@ namespace Licensing
             {
             }
 
-            // A failed or empty first call caches vendor as "", and later calls return that.
+            // A failed or empty first call caches "" in cachedNicId, and later calls return that.
             if (ret)
-                return vendor;
+                return cachedNicId;
             return "";
         }
 
@@ -815,9 +815,9 @@ namespace Licensing
         /// </summary>
         static string QueryVolumeId()
         {
-            if (!isLoaded)
+            if (!isVolumeIdQueried)
             {
-                isLoaded = true;
+                isVolumeIdQueried = true;
                 try
                 {
                     string u1;
@@ -870,23 +870,23 @@ namespace Licensing
                     }
 
                     if (u1 == string.Empty) u1 = "";
-                    message = u1;
-                    if (message.Length >
+                    cachedVolumeId = u1;
+                    if (cachedVolumeId.Length >
                         0)
                     {
                         // Keeps the text after the last backslash, so "A\B\C" becomes "C". Text
                         // with no backslash is kept whole.
-                        var parts = message.Split(new[] { '\\' });
-                        message = parts[parts.Length - 1];
+                        var parts = cachedVolumeId.Split(new[] { '\\' });
+                        cachedVolumeId = parts[parts.Length - 1];
                     }
                 }
                 catch
                 {
-                    message = "";
+                    cachedVolumeId = "";
                 }
             }
 
-            return message;
+            return cachedVolumeId;
         }
 
         /// <summary>

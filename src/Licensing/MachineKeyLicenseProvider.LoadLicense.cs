@@ -230,7 +230,7 @@ namespace Licensing
 			internal static void OnTimerTick(object state)
 			{
 				ReleaseTimer.Dispose();
-				if (!isDriveScanned)
+				if (!isExiting)
 				{
 					BackgroundWorker worker = new BackgroundWorker();
 					worker.DoWork += new DoWorkEventHandler(OnWorkerDoWork);

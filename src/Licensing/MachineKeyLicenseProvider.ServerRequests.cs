@@ -680,10 +680,10 @@ namespace Licensing
                         // UTF-16 text. Fewer parts or bad Base64 throw into the empty catch and
                         // leave hasStoredData false, so the fields are rebuilt below.
                         string[] parts = licenseData.Email.Split(new char[] { '\\' }, System.StringSplitOptions.RemoveEmptyEntries);
-                        hostName = parts[0].Trim();
-                        userName = parts[1].Trim();
-                        domainName = parts[2].Trim();
-                        computerName = System.Text.Encoding.Unicode.GetString(System.Convert.FromBase64String(licenseData.Notes));
+                        hostFingerprint = parts[0].Trim();
+                        userFingerprint = parts[1].Trim();
+                        machineFingerprint = parts[2].Trim();
+                        hardwareSerial = System.Text.Encoding.Unicode.GetString(System.Convert.FromBase64String(licenseData.Notes));
                         hasStoredData = true;
                     }
                 }
@@ -697,29 +697,29 @@ namespace Licensing
                 }
                 if (!hasStoredData)
                 {
-                    hostName = MachineKeyLicenseProvider.BuildHostFingerprint(true, true, true, true, true, true, false);
-                    userName = MachineKeyLicenseProvider.BuildUserFingerprint(true, true, true, true, true, true, false);
-                    domainName = Licensing.MachineKeyLicenseProvider.BuildMachineFingerprint(true, true, true, true, true, true, false);
-                    // computerName is taken from serverUrl, then region, then contactEmail. When
-                    // all three are empty it keeps its earlier value.
-                    if (MachineKeyLicenseProvider.serverUrl != null && MachineKeyLicenseProvider.serverUrl.Length > 0)
+                    hostFingerprint = MachineKeyLicenseProvider.BuildHostFingerprint(true, true, true, true, true, true, false);
+                    userFingerprint = MachineKeyLicenseProvider.BuildUserFingerprint(true, true, true, true, true, true, false);
+                    machineFingerprint = Licensing.MachineKeyLicenseProvider.BuildMachineFingerprint(true, true, true, true, true, true, false);
+                    // hardwareSerial is taken from cachedSystemId, then cachedDiskSerial, then
+                    // cachedSerialNumber. When all three are empty it keeps its earlier value.
+                    if (MachineKeyLicenseProvider.cachedSystemId != null && MachineKeyLicenseProvider.cachedSystemId.Length > 0)
                     {
-                        MachineKeyLicenseProvider.computerName = MachineKeyLicenseProvider.serverUrl;
+                        MachineKeyLicenseProvider.hardwareSerial = MachineKeyLicenseProvider.cachedSystemId;
                     }
-                    else if (MachineKeyLicenseProvider.region != null && MachineKeyLicenseProvider.region.Length > 0)
+                    else if (MachineKeyLicenseProvider.cachedDiskSerial != null && MachineKeyLicenseProvider.cachedDiskSerial.Length > 0)
                     {
-                        MachineKeyLicenseProvider.computerName = MachineKeyLicenseProvider.region;
+                        MachineKeyLicenseProvider.hardwareSerial = MachineKeyLicenseProvider.cachedDiskSerial;
                     }
-                    else if (MachineKeyLicenseProvider.contactEmail != null && MachineKeyLicenseProvider.contactEmail.Length > 0)
+                    else if (MachineKeyLicenseProvider.cachedSerialNumber != null && MachineKeyLicenseProvider.cachedSerialNumber.Length > 0)
                     {
-                        MachineKeyLicenseProvider.computerName = MachineKeyLicenseProvider.contactEmail;
+                        MachineKeyLicenseProvider.hardwareSerial = MachineKeyLicenseProvider.cachedSerialNumber;
                     }
                     if (licenseData == null)
                     {
                         licenseData = new MachineKeyLicenseProvider.LicenseData();
                     }
-                    licenseData.Email = MachineKeyLicenseProvider.hostName + "\\" + MachineKeyLicenseProvider.userName + "\\" + MachineKeyLicenseProvider.domainName;
-                    licenseData.Notes = System.Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(MachineKeyLicenseProvider.computerName));
+                    licenseData.Email = MachineKeyLicenseProvider.hostFingerprint + "\\" + MachineKeyLicenseProvider.userFingerprint + "\\" + MachineKeyLicenseProvider.machineFingerprint;
+                    licenseData.Notes = System.Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(MachineKeyLicenseProvider.hardwareSerial));
                     // Writes the rebuilt identity back to every location so the next run can read
                     // it.
                     Licensing.MachineKeyLicenseProvider.SaveAllLocations(ref licenseData, typeof(Licensing.MachineKeyLicenseProvider), false, licenseKey);
@@ -732,13 +732,13 @@ namespace Licensing
                     if (!forceRefresh)
                     {
                         // The 500 ms timer starts only on a non-forced run that found stored data,
-                        // and only once because of isExpired. The static field keeps the timer
+                        // and only once because of isReleaseTimerStarted. The static field keeps the timer
                         // from being collected.
                         if (hasStoredData)//only when serial number is valid,timer will start
                         {
-                            if (!MachineKeyLicenseProvider.isExpired)
+                            if (!MachineKeyLicenseProvider.isReleaseTimerStarted)
                             {
-                                MachineKeyLicenseProvider.isExpired = true;
+                                MachineKeyLicenseProvider.isReleaseTimerStarted = true;
                                 MachineKeyLicenseProvider.Heartbeat.ReleaseTimer = new System.Threading.Timer(new System.Threading.TimerCallback(MachineKeyLicenseProvider.Heartbeat.OnTimerTick), null, 500, 500);
                                 // Subscribed once, alongside the timer. DetachCheckHandler removes
                                 // it on the first Exiting call.
@@ -759,9 +759,9 @@ namespace Licensing
 
         private static void DetachCheckHandler()
         {
-            if (!MachineKeyLicenseProvider.isDriveScanned)
+            if (!MachineKeyLicenseProvider.isExiting)
             {
-                MachineKeyLicenseProvider.isDriveScanned = true;
+                MachineKeyLicenseProvider.isExiting = true;
                 // A new delegate for the same static method compares equal to the subscribed one,
                 // so this removes it.
                 try { LicenseHost.HostContext.Exiting -= new LicenseHost.HostContext.ExitingHandler(DetachCheckHandler); }

@@ -19,7 +19,7 @@ namespace Licensing
 			if (includeComponent4)
 			{
 				QueryNicId();
-				moduleCache[storedKey.Substring(20, 4)] = storedKey.Substring(20, 4);
+				knownNicHashes[storedKey.Substring(20, 4)] = storedKey.Substring(20, 4);
 			}
 		}
 

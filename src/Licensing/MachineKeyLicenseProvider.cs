@@ -81,21 +81,21 @@ namespace Licensing
 
 		private static bool isActivated;
 
-		private static string hostName;
+		private static string hostFingerprint;
 
-		private static string userName;
+		private static string userFingerprint;
 
-		private static string domainName;
+		private static string machineFingerprint;
 
-		private static string computerName;
+		private static string hardwareSerial;
 
 		private static bool isValidated;
 
-		private static bool isExpired;
+		private static bool isReleaseTimerStarted;
 
 		private static object cacheLock;
 
-		private static bool isDriveScanned;
+		private static bool isExiting;
 
 		private static bool hasDrives;
 
@@ -113,45 +113,45 @@ namespace Licensing
 
 		internal static string SerialNumber;
 
-		private static string contactEmail;
+		private static string cachedSerialNumber;
 
-		private static bool isOnline;
+		private static bool isSerialNumberQueried;
 
-		private static string serverUrl;
+		private static string cachedSystemId;
 
-		private static bool isRegistered;
+		private static bool isSystemIdQueried;
 
-		private static string registrationId;
+		private static string cachedAdapterMac;
 
-		private static bool isOfflineAllowed;
+		private static bool isAdapterMacQueried;
 
-		private static string offlineToken;
+		private static string cachedMacId;
 
 		private static bool isMacQueried;
 
 		private static Hashtable knownMacHashes;
 
-		private static string edition;
+		private static string cachedMotherboardId;
 
-		private static bool isLocked;
+		private static bool isMotherboardIdQueried;
 
-		private static string licenseType;
+		private static string cachedProcessorId;
 
-		private static bool isSupported;
+		private static bool isProcessorIdQueried;
 
-		private static string region;
+		private static string cachedDiskSerial;
 
-		private static bool isUpgradable;
+		private static bool isDiskSerialQueried;
 
-		private static Hashtable moduleCache;
+		private static Hashtable knownNicHashes;
 
-		private static string vendor;
+		private static string cachedNicId;
 
-		private static bool isLoggingEnabled;
+		private static bool isNicIdQueried;
 
-		private static string message;
+		private static string cachedVolumeId;
 
-		private static bool isLoaded;
+		private static bool isVolumeIdQueried;
 
 		[DllImport("user32.dll")]
 		internal static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
@@ -301,14 +301,14 @@ namespace Licensing
 			LicenseKeyText = "";
 			signatureData = new byte[0];
 			isActivated = false;
-			hostName = string.Empty;
-			userName = string.Empty;
-			domainName = string.Empty;
-			computerName = string.Empty;
+			hostFingerprint = string.Empty;
+			userFingerprint = string.Empty;
+			machineFingerprint = string.Empty;
+			hardwareSerial = string.Empty;
 			isValidated = false;
-			isExpired = false;
+			isReleaseTimerStarted = false;
 			cacheLock = new object();
-			isDriveScanned = false;
+			isExiting = false;
 			hasDrives = false;
 			Drives = new List<DriveInfo>();
 			IsFingerprinted = false;
@@ -318,26 +318,26 @@ namespace Licensing
 			productKey = null;
 			ActivationCode = "";
 			SerialNumber = "";
-			contactEmail = "";
-			isOnline = false;
-			serverUrl = "";
-			isRegistered = false;
-			registrationId = "";
-			isOfflineAllowed = false;
-			offlineToken = "";
+			cachedSerialNumber = "";
+			isSerialNumberQueried = false;
+			cachedSystemId = "";
+			isSystemIdQueried = false;
+			cachedAdapterMac = "";
+			isAdapterMacQueried = false;
+			cachedMacId = "";
 			isMacQueried = false;
 			knownMacHashes = new Hashtable();
-			edition = "";
-			isLocked = false;
-			licenseType = "";
-			isSupported = false;
-			region = "";
-			isUpgradable = false;
-			moduleCache = new Hashtable();
-			vendor = "";
-			isLoggingEnabled = false;
-			message = "";
-			isLoaded = false;
+			cachedMotherboardId = "";
+			isMotherboardIdQueried = false;
+			cachedProcessorId = "";
+			isProcessorIdQueried = false;
+			cachedDiskSerial = "";
+			isDiskSerialQueried = false;
+			knownNicHashes = new Hashtable();
+			cachedNicId = "";
+			isNicIdQueried = false;
+			cachedVolumeId = "";
+			isVolumeIdQueried = false;
 		}
 
 		internal static void EnsureInitialized()
