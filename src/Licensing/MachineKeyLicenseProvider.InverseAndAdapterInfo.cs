@@ -11,11 +11,11 @@ namespace Licensing
 		{
 			private sealed partial class ModInverseCalculator
 			{
-				public static LicensePart ComputeInverse(LicensePart e, LicensePart r)
+				public static LicensePart ComputeInverse(LicensePart value, LicensePart modulus)
 				{
-					if (r.DataLength == 1u)
+					if (modulus.DataLength == 1u)
 					{
-						return (LicensePart)SingleWordInverse(e, r.Data[0]);
+						return (LicensePart)SingleWordInverse(value, modulus.Data[0]);
 					}
 					LicensePart[] p = new LicensePart[2]
 					{
@@ -29,9 +29,9 @@ namespace Licensing
 			(LicensePart)0
 					};
 					int step = 0;
-					LicensePart a = r;
-					LicensePart b = e;
-					ExtendedEuclid reducer = new ExtendedEuclid(r);
+					LicensePart a = modulus;
+					LicensePart b = value;
+					ExtendedEuclid reducer = new ExtendedEuclid(modulus);
 					while (b != 0u)
 					{
 						if (step > 1)

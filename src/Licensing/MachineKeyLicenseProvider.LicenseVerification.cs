@@ -13,7 +13,7 @@ namespace Licensing
 		internal partial class LicenseDataLoader
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			internal static bool TryLoadLicense(byte[] e)
+			internal static bool TryLoadLicense(byte[] licenseBytes)
 			{
 				try
                 {
@@ -65,22 +65,22 @@ namespace Licensing
 					catch
 					{
 					}
-					if (e == null)
+					if (licenseBytes == null)
 					{
 						return false;
 					}
-					MemoryStream input = new MemoryStream(e);
+					MemoryStream input = new MemoryStream(licenseBytes);
 					BinaryReader reader = new BinaryReader(input);
 					input.Position = 0L;
 					// A negative length prefix makes ReadBytes throw, and the outer catch turns
 					// that into false.
 					int count = reader.ReadInt32();
-					byte[] buffer = reader.ReadBytes(count);
-					// The signature is the rest of the blob. For example, a 100-byte blob with a
-					// prefix of 60 leaves 100 - 4 - 60 = 36 signature bytes.
-					byte[] value = reader.ReadBytes((int)(input.Length - 4L - buffer.Length));
+					byte[] signature = reader.ReadBytes(count);
+					// The signed content is the rest of the blob. For example, a 100-byte blob with
+					// a prefix of 60 leaves 100 - 4 - 60 = 36 content bytes.
+					byte[] content = reader.ReadBytes((int)(input.Length - 4L - signature.Length));
 					reader.Close();
-					if (MachineKeyLicenseProvider.VerifySignature(LicenseDataLoader.LicenseCache, value, buffer))
+					if (MachineKeyLicenseProvider.VerifySignature(LicenseDataLoader.LicenseCache, content, signature))
 					{
 						return true;
 					}

@@ -186,16 +186,16 @@ namespace Licensing
 		[DllImport("iphlpapi.dll", CharSet = CharSet.Ansi)]
 		internal static extern int GetAdaptersInfo(IntPtr pAdapterInfo, ref long pOutBufLen);
 
-		private void OnLicenseWorkerDoWork(object e, DoWorkEventArgs r)
+		private void OnLicenseWorkerDoWork(object sender, DoWorkEventArgs eventArgs)
 		{
 			// The argument array must keep the order built in GetLicense (context, type, instance,
-			// flag); each element is read back by position here.
-			object[] array = (object[])r.Argument;
-			LicenseContext o = array[0] as LicenseContext;
-			Type t = array[1] as Type;
+			// allowExceptions); each element is read back by position here.
+			object[] array = (object[])eventArgs.Argument;
+			LicenseContext context = array[0] as LicenseContext;
+			Type type = array[1] as Type;
 			object instance = array[2];
 			// This is an unboxing cast, so it throws if the fourth element is not a boxed bool.
-			bool includeDebuggerInformation = (bool)array[3];
+			bool allowExceptions = (bool)array[3];
 			bool lockTaken = false;
 			object obj = default;
 			try
@@ -203,7 +203,7 @@ namespace Licensing
 				// The worker takes the same SyncRoot lock as EnsureInitialized and the completion
 				// handler, so licence checks never run at the same time.
 				Monitor.Enter(obj = SyncRoot, ref lockTaken);
-				r.Result = LoadLicense(o, t, instance, includeDebuggerInformation, false, false, false, "", "", null, false, false, false);
+				eventArgs.Result = LoadLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
 			}
 			finally
 			{
@@ -214,7 +214,7 @@ namespace Licensing
 			}
 		}
 
-		private void OnLicenseWorkerCompleted(object e, RunWorkerCompletedEventArgs r)
+		private void OnLicenseWorkerCompleted(object sender, RunWorkerCompletedEventArgs eventArgs)
 		{
 			bool lockTaken = false;
 			object obj = default;
@@ -234,7 +234,7 @@ namespace Licensing
 			}
 		}
 
-		public override License GetLicense(LicenseContext e, Type r, object s, bool t)
+		public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
 		{
 			LicenseHost.HostContext.CheckRequested = true;
 			// isLicensing guards against re-entry. A GetLicense call made while a check is already
@@ -244,22 +244,22 @@ namespace Licensing
 				return new LicenseSerializer(this, "");
 			}
 			isLicensing = true;
-			bool flag = true;
+			bool runInBackground = true;
 			// At design time the check always runs synchronously on the calling thread. The
 			// background path is only taken when the context is missing or the mode is runtime.
-			if (e != null && e.UsageMode == LicenseUsageMode.Designtime)
+			if (context != null && context.UsageMode == LicenseUsageMode.Designtime)
 			{
-				flag = false;
+				runInBackground = false;
 			}
 			if (GetValidationToken() != validationToken)
 			{
-				if (flag)
+				if (runInBackground)
 				{
 					BackgroundWorker backgroundWorker = new BackgroundWorker();
 					backgroundWorker.DoWork += new DoWorkEventHandler(OnLicenseWorkerDoWork);
 					backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(OnLicenseWorkerCompleted);
 					// Element order here must match how OnLicenseWorkerDoWork unpacks the array.
-					object[] argument = new object[4] { e, r, s, t };
+					object[] argument = new object[4] { context, type, instance, allowExceptions };
 					backgroundWorker.RunWorkerAsync(argument);
 					// The caller gets a placeholder licence at once; the actual result is set on
 					// the worker's Result when DoWork finishes.
@@ -271,7 +271,7 @@ namespace Licensing
 			License result;
 			try
 			{
-				result = LoadLicense(e, r, s, t, false, false, false, "", "", null, false, false, false);
+				result = LoadLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
 			}
 			finally
 			{
@@ -382,12 +382,12 @@ namespace Licensing
 			return string.Format(TextResources.StringTable.GetString(0), text, typeof(ILLicenseModule).Assembly.GetName().Name + TextResources.StringTable.GetString(26) + name);
 		}
 
-		internal static string FormatRuntimeError(string e)
+		internal static string FormatRuntimeError(string name)
 		{
 			string text = GetLicenseDirectory(LicenseManager.CurrentContext);
 			// This builds the message the same way as FormatDesignTimeError, using a different
 			// format string.
-			return string.Format(TextResources.StringTable.GetString(32), text, typeof(ILLicenseModule).Assembly.GetName().Name + TextResources.StringTable.GetString(26) + e);
+			return string.Format(TextResources.StringTable.GetString(32), text, typeof(ILLicenseModule).Assembly.GetName().Name + TextResources.StringTable.GetString(26) + name);
 		}
 	}
 }
