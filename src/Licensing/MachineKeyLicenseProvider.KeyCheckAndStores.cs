@@ -165,8 +165,8 @@ namespace Licensing {
         internal static void ReadRegistryEntries(ref LicenseData license, string rootPath,string entryName) {
             for(int hiveIndex=0;hiveIndex<4;hiveIndex++){
                 try{
-                    string primaryPath=ConfigKeys.ConfigKey01;
-                    string alternatePath=ConfigKeys.ConfigKey03;
+                    string primaryPath=ConfigKeys.RegistryPath;
+                    string alternatePath=ConfigKeys.AlternateRegistryPath;
                     string subPath=entryName+TextResources.StringTable.GetString(290);
                     RegistryKey hive=null;
                     switch(hiveIndex){
@@ -354,7 +354,7 @@ namespace Licensing {
         internal static void ReadCommonDataFile(ref LicenseData license,string folder,string fileName){
             try{
                 {
-                    string subFolder=ConfigKeys.ConfigKey04;
+                    string subFolder=ConfigKeys.CommonDataFolder;
                     if(folder!=null){
                         subFolder=folder;
                     }
@@ -388,7 +388,7 @@ namespace Licensing {
             if(saveSerial){
                 for (int hiveIndex=0;hiveIndex<4;hiveIndex++){
                     try{
-                        string basePath=ConfigKeys.ConfigKey01;
+                        string basePath=ConfigKeys.RegistryPath;
                         string subPath=SerialNumber+TextResources.StringTable.GetString(290);
                         RegistryKey hive=null;
                         switch(hiveIndex){
@@ -433,7 +433,7 @@ namespace Licensing {
                 try{
                     // Only the primary path is written, although the loader also reads the
                     // alternate path.
-                    string basePath=ConfigKeys.ConfigKey01;
+                    string basePath=ConfigKeys.RegistryPath;
                     string subPath=name+TextResources.StringTable.GetString(290);
                     RegistryKey hive=null;
                     switch(hiveIndex){
@@ -501,7 +501,7 @@ namespace Licensing {
                 try{
                     // FileMode.Create replaces any existing file. The folder must already exist,
                     // or this write is skipped. The content is UTF-16 to match ReadCommonDataFile.
-                    FileStream fs=new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)+ConfigKeys.ConfigKey04+name,FileMode.Create,FileAccess.ReadWrite);
+                    FileStream fs=new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)+ConfigKeys.CommonDataFolder+name,FileMode.Create,FileAccess.ReadWrite);
                     byte[] bytes=Encoding.Unicode.GetBytes(license.SerializeEncrypted(KeyMaterial,IvMaterial));
                     fs.Write(bytes,0,bytes.Length);
                     fs.Close();

@@ -15,13 +15,13 @@ namespace Licensing
         /// </summary>
         internal class ConfigKeys
         {
-            internal static string ConfigKey01;
+            internal static string RegistryPath;
 
             internal static string ConfigKey02;
 
-            internal static string ConfigKey03;
+            internal static string AlternateRegistryPath;
 
-            internal static string ConfigKey04;
+            internal static string CommonDataFolder;
 
             internal static string ConfigKey05;
 
@@ -43,17 +43,17 @@ namespace Licensing
 
             internal static string SignatureKeyName;
 
-            internal static string ConfigKey15;
+            internal static string UsedDaysToken;
 
-            internal static string ConfigKey16;
+            internal static string RemainingDaysToken;
 
-            internal static string ConfigKey17;
+            internal static string RemainingRunsToken;
 
-            internal static string ConfigKey18;
+            internal static string GraceDaysToken;
 
-            internal static string ConfigKey19;
+            internal static string ExpiryDateToken;
 
-            internal static string ConfigKey20;
+            internal static string CurrentDateToken;
 
             internal static string ConfigKey21;
 
@@ -63,9 +63,9 @@ namespace Licensing
 
             internal static string ConfigKey24;
 
-            internal static string ConfigKey25;
+            internal static string RunCountToken;
 
-            internal static string ConfigKey26;
+            internal static string MaxRunsToken;
 
             internal static string MajorVersionKey;
 
@@ -101,10 +101,10 @@ namespace Licensing
             /// </summary>
             static ConfigKeys()
             {
-                ConfigKey01 = TextResources.StringTable.GetString(3140);
+                RegistryPath = TextResources.StringTable.GetString(3140);
                 ConfigKey02 = TextResources.StringTable.GetString(3186);
-                ConfigKey03 = TextResources.StringTable.GetString(3202);
-                ConfigKey04 = TextResources.StringTable.GetString(3252);
+                AlternateRegistryPath = TextResources.StringTable.GetString(3202);
+                CommonDataFolder = TextResources.StringTable.GetString(3252);
                 ConfigKey05 = TextResources.StringTable.GetString(3292);
                 ConfigKey06 = TextResources.StringTable.GetString(3330);
                 ConfigKey07 = TextResources.StringTable.GetString(3362);
@@ -115,18 +115,18 @@ namespace Licensing
                 ConfigKey12 = TextResources.StringTable.GetString(3560);
                 ConfigKey13 = TextResources.StringTable.GetString(3606);
                 SignatureKeyName = TextResources.StringTable.GetString(3640);
-                ConfigKey15 = TextResources.StringTable.GetString(3702);
-                ConfigKey16 = TextResources.StringTable.GetString(3734);
-                ConfigKey17 = TextResources.StringTable.GetString(3760);
-                ConfigKey18 = TextResources.StringTable.GetString(3790);
-                ConfigKey19 = TextResources.StringTable.GetString(3814);
-                ConfigKey20 = TextResources.StringTable.GetString(3852);
+                UsedDaysToken = TextResources.StringTable.GetString(3702);
+                RemainingDaysToken = TextResources.StringTable.GetString(3734);
+                RemainingRunsToken = TextResources.StringTable.GetString(3760);
+                GraceDaysToken = TextResources.StringTable.GetString(3790);
+                ExpiryDateToken = TextResources.StringTable.GetString(3814);
+                CurrentDateToken = TextResources.StringTable.GetString(3852);
                 ConfigKey21 = TextResources.StringTable.GetString(3884);
                 ConfigKey22 = TextResources.StringTable.GetString(3926);
                 ConfigKey23 = TextResources.StringTable.GetString(3962);
                 ConfigKey24 = TextResources.StringTable.GetString(4000);
-                ConfigKey25 = TextResources.StringTable.GetString(4034);
-                ConfigKey26 = TextResources.StringTable.GetString(4070);
+                RunCountToken = TextResources.StringTable.GetString(4034);
+                MaxRunsToken = TextResources.StringTable.GetString(4070);
                 MajorVersionKey = TextResources.StringTable.GetString(4098);
                 MinorVersionKey = TextResources.StringTable.GetString(4104);
                 ClientCountKey = TextResources.StringTable.GetString(4110);

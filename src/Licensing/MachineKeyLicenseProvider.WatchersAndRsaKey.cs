@@ -61,8 +61,8 @@ namespace Licensing
 								{
 									// Show expired
 									message = settings.ExpiredMessage;
-									message = message.Replace(ConfigKeys.ConfigKey19, settings.NextCheckDate.ToString());
-									message = message.Replace(ConfigKeys.ConfigKey20, DateTime.Now.ToString());
+									message = message.Replace(ConfigKeys.ExpiryDateToken, settings.NextCheckDate.ToString());
+									message = message.Replace(ConfigKeys.CurrentDateToken, DateTime.Now.ToString());
 									if (settings.ShowActivationPrompt)
 									{
 										if (IsFingerprinted)
@@ -194,9 +194,9 @@ namespace Licensing
 										remaining = 0;
 									}
 									message = settings.ValidMessage;
-									message = message.Replace(ConfigKeys.ConfigKey15, data.ClientCount.ToString());
-									message = message.Replace(ConfigKeys.ConfigKey18, settings.GraceDays.ToString());
-									message = message.Replace(ConfigKeys.ConfigKey16, remaining.ToString());
+									message = message.Replace(ConfigKeys.UsedDaysToken, data.ClientCount.ToString());
+									message = message.Replace(ConfigKeys.GraceDaysToken, settings.GraceDays.ToString());
+									message = message.Replace(ConfigKeys.RemainingDaysToken, remaining.ToString());
 									if (settings.ShowActivationPrompt)
 									{
 										if (IsFingerprinted)
@@ -314,9 +314,9 @@ namespace Licensing
 									remaining = 0;
 								}
 								message = settings.TransferMessage;
-								message = message.Replace(ConfigKeys.ConfigKey25, data.MinorVersion.ToString());
-								message = message.Replace(ConfigKeys.ConfigKey26, settings.CacheMinutes.ToString());
-								message = message.Replace(ConfigKeys.ConfigKey17, remaining.ToString());
+								message = message.Replace(ConfigKeys.RunCountToken, data.MinorVersion.ToString());
+								message = message.Replace(ConfigKeys.MaxRunsToken, settings.CacheMinutes.ToString());
+								message = message.Replace(ConfigKeys.RemainingRunsToken, remaining.ToString());
 								if (settings.ShowActivationPrompt)
 								{
 									if (IsFingerprinted)
