@@ -474,20 +474,20 @@ namespace LicenseState
 					// actually held.
 					Monitor.Enter(value = Licensing.MachineKeyLicenseProvider.SyncRoot, ref lockTaken);
 					Licensing.MachineKeyLicenseProvider.GenerateLicenseKey(true);
-					Licensing.MachineKeyLicenseProvider.LicenseData count = null;
+					Licensing.MachineKeyLicenseProvider.LicenseData stored = null;
 					// Each loader gets the same reference, in the order registry, assembly and
 					// drives, then common app data, the same order as in SaveState.
-					Licensing.MachineKeyLicenseProvider.LoadFromRegistry(ref count, null, true);
-					Licensing.MachineKeyLicenseProvider.LoadFromAssemblyAndDrives(ref count, GetType(), null);
-					Licensing.MachineKeyLicenseProvider.LoadFromCommonAppData(ref count, null, true);
+					Licensing.MachineKeyLicenseProvider.LoadFromRegistry(ref stored, null, true);
+					Licensing.MachineKeyLicenseProvider.LoadFromAssemblyAndDrives(ref stored, GetType(), null);
+					Licensing.MachineKeyLicenseProvider.LoadFromCommonAppData(ref stored, null, true);
 					// No store yielded data, so a fresh LicenseData is used.
-					if (count == null)
+					if (stored == null)
 					{
-						count = new Licensing.MachineKeyLicenseProvider.LicenseData();
+						stored = new Licensing.MachineKeyLicenseProvider.LicenseData();
 					}
 					// Reverses the substitution SaveState applies, so a saved name reads back as
 					// it was given.
-					string customerName = count.CustomerName.Replace(TextResources.StringTable.GetString(9188), TextResources.StringTable.GetString(4200));
+					string customerName = stored.CustomerName.Replace(TextResources.StringTable.GetString(9188), TextResources.StringTable.GetString(4200));
 					return customerName;
 				}
 				finally
@@ -520,17 +520,17 @@ namespace LicenseState
 					// As in LoadState, the lock is released only if Enter actually took it.
 					Monitor.Enter(value = Licensing.MachineKeyLicenseProvider.SyncRoot, ref lockTaken);
 					Licensing.MachineKeyLicenseProvider.GenerateLicenseKey(true);
-					Licensing.MachineKeyLicenseProvider.LicenseData count = null;
-					Licensing.MachineKeyLicenseProvider.LoadFromRegistry(ref count, null, true);
-					Licensing.MachineKeyLicenseProvider.LoadFromAssemblyAndDrives(ref count, GetType(), null);
-					Licensing.MachineKeyLicenseProvider.LoadFromCommonAppData(ref count, null, true);
-					if (count == null)
+					Licensing.MachineKeyLicenseProvider.LicenseData stored = null;
+					Licensing.MachineKeyLicenseProvider.LoadFromRegistry(ref stored, null, true);
+					Licensing.MachineKeyLicenseProvider.LoadFromAssemblyAndDrives(ref stored, GetType(), null);
+					Licensing.MachineKeyLicenseProvider.LoadFromCommonAppData(ref stored, null, true);
+					if (stored == null)
 					{
-						count = new Licensing.MachineKeyLicenseProvider.LicenseData();
+						stored = new Licensing.MachineKeyLicenseProvider.LicenseData();
 					}
 					// Inverse of the replacement done in LoadState.
-					count.CustomerName = customerName.Replace(TextResources.StringTable.GetString(4200), TextResources.StringTable.GetString(9188));
-					Licensing.MachineKeyLicenseProvider.SaveAllLocations(ref count, GetType(), true, null);
+					stored.CustomerName = customerName.Replace(TextResources.StringTable.GetString(4200), TextResources.StringTable.GetString(9188));
+					Licensing.MachineKeyLicenseProvider.SaveAllLocations(ref stored, GetType(), true, null);
 				}
 				finally
 				{

@@ -717,7 +717,7 @@ namespace Licensing
                 var rows = new ArrayList();
                 var searcher =
                     new ManagementObjectSearcher(TextResources.StringTable.GetString(2746));
-                var valid_macs = new System.Collections.Hashtable();
+                var excludedDevices = new System.Collections.Hashtable();
 
                 foreach (ManagementObject obj in searcher.Get())
                     if (obj[TextResources.StringTable.GetString(2808)] != null &&
@@ -729,7 +729,7 @@ namespace Licensing
                             .ToString() !=
                         TextResources.StringTable.GetString(2868))
                     {
-                        // Devices flagged here go into valid_macs, which excludes them from being
+                        // Devices flagged here go into excludedDevices, so they are never
                         // returned. Their serials are still hashed into knownNicHashes.
                         var vl = true;
                         if (obj[TextResources.StringTable.GetString(2960)] != null &&
@@ -760,7 +760,7 @@ namespace Licensing
                                 obj[TextResources.StringTable.GetString(2160)]
                                     .ToString().Trim();
                             if (!vl)
-                                valid_macs.Add(
+                                excludedDevices.Add(
                                     obj[TextResources.StringTable.GetString(2808)]
                                         .ToString(), obj[
                                         TextResources.StringTable.GetString(2808)]
@@ -792,7 +792,7 @@ namespace Licensing
                             hashKey +=
                                 mC[11].ToString(TextResources.StringTable.GetString(1714));
                             knownNicHashes.Add(hashKey, hashKey);
-                            if (!ret && !valid_macs.ContainsKey(_deviceName))
+                            if (!ret && !excludedDevices.ContainsKey(_deviceName))
                             {
                                 ret = true;
                                 cachedNicId = macSer[_deviceName];
