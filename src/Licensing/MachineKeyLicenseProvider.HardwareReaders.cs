@@ -111,11 +111,11 @@ namespace Licensing
             return "";
         }
 
-        internal static LicenseKeyData LoadRsaKey(string xmlString, int parameters)
+        internal static LicenseKeyData LoadRsaKey(string xmlString, int keySize)
         {
-            var r = new LicenseKeyData(parameters);
-            r.FromXmlString(xmlString);
-            return r;
+            var key = new LicenseKeyData(keySize);
+            key.FromXmlString(xmlString);
+            return key;
         }
 
         internal static bool VerifySignature(LicenseKeyData rsa, byte[] rgb, byte[] rgbSignature)
